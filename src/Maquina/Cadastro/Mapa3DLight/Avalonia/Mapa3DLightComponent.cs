@@ -8,12 +8,10 @@ using Avalonia.OpenGL;
 using Avalonia.OpenGL.Controls;
 using Avalonia.Rendering;
 using Avalonia.Threading;
-using Silk.NET.OpenGLES;
+using Silk.NET.OpenGL;
 using StbTrueTypeSharp;
 using Solribex.Mapa.Mensagens.Mapas.Dados;
 using Solribex.Mathematics.Model.Drawing;
-using Solribex.Maquina.Cadastro.glTFLoader.Schema;
-using TextAlignment = Solribex.Mapa.Mensagens.Mapas.Dados.TextAlignment;
 
 namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia
 {
@@ -160,6 +158,8 @@ namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia
                 (float)(point.Position.Y * scale)
             );
 
+            mapa3DImplementation.MousePressed(pos);
+
             isDragging = true;
             dragStart = pos;
 
@@ -170,9 +170,6 @@ namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia
 
         private void OnPointerMoved(object? sender, PointerEventArgs e)
         {
-            if (!isDragging)
-                return;
-
             var point = e.GetCurrentPoint(sender as Control);
 
             float scale = GetScale();
@@ -181,6 +178,12 @@ namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia
                 (float)(point.Position.X * scale),
                 (float)(point.Position.Y * scale)
             );
+
+            // Every move reaches the overlay, for hover; only a drag pans the map.
+            mapa3DImplementation.MouseMove(pos);
+
+            if (!isDragging)
+                return;
 
             // The delta is taken from the last move, not the press, and dragStart moves on, so
             // each call gets only the new motion.
@@ -196,6 +199,12 @@ namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia
                 return;
 
             isDragging = false;
+
+            var point = e.GetCurrentPoint(sender as Control);
+            mapa3DImplementation.MouseReleased(new Vector2(
+                (float)(point.Position.X * GetScale()),
+                (float)(point.Position.Y * GetScale())
+            ));
 
             // Release capture only if this control still holds it, so a capture held by another
             // control is left alone.

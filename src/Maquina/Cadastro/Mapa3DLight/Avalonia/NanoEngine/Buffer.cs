@@ -1,4 +1,4 @@
-using Silk.NET.OpenGLES;
+using Silk.NET.OpenGL;
 
 namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia.NanoEngine
 {

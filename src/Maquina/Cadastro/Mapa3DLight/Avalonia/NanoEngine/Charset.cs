@@ -1,5 +1,25 @@
 namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia.NanoEngine;
 
+/// <summary>
+/// An inclusive codepoint range. For example, 32 to 127 holds 96 glyphs.
+/// </summary>
+public struct CharacterRange
+{
+    public int Start;
+    public int End;
+
+    public CharacterRange(int start, int end)
+    {
+        this.Start = start;
+        this.End = end;
+    }
+
+    public int GetNumberOfGlyphs()
+    {
+        return this.End - this.Start + 1;
+    }
+}
+
 public static class Charset
 {
     /// <summary>

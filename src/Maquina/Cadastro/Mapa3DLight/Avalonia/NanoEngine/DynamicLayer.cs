@@ -8,7 +8,7 @@ using Solribex.Mathematics.Model;
 using Solribex.Mathematics.Model.Geometry.DoublePrecision;
 using Solribex.Mathematics.Model.Drawing;
 
-using static Silk.NET.OpenGLES.GL;
+using static Silk.NET.OpenGL.GL;
 
 /// <summary>
 /// Holds geometry of one kind (point, line or polygon) in one GeometryList and draws it all in a
@@ -62,7 +62,7 @@ internal sealed class DynamicLayer
     public DynamicLayer(LayerType layerType, Batch batch, Shader shader)
     {
         this.layerType = layerType;
-        if (layerType == LayerType.Point)
+        if (layerType == LayerType.Circle)
         {
             // Point layout is 5 floats per vertex and must match the stride-5 loops in the point
             // Add and Replace.
@@ -135,7 +135,7 @@ internal sealed class DynamicLayer
     }
     public uint Add(Point2D postion, float radius, float sensor)
     {
-        Debug.Assert(layerType == LayerType.Point, "Adicinonando poligonos em layer de outro tipo");
+        Debug.Assert(layerType == LayerType.Circle, "Adicinonando poligonos em layer de outro tipo");
 
         for (int i = 0; i < quadVertices.Length; i += 5)
         {
@@ -180,7 +180,7 @@ internal sealed class DynamicLayer
     }
     public void Replace(uint id, Point2D postion, float radius, float sensor)
     {
-        Debug.Assert(layerType == LayerType.Point, "Adicinonando poligonos em layer de outro tipo");
+        Debug.Assert(layerType == LayerType.Circle, "Adicinonando poligonos em layer de outro tipo");
 
         for (int i = 0; i < quadVertices.Length; i += 5)
         {

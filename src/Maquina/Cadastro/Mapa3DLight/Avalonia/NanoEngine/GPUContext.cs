@@ -1,6 +1,6 @@
 using System.Diagnostics;
 using Avalonia.OpenGL;
-using Silk.NET.OpenGLES;
+using Silk.NET.OpenGL;
 
 namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia.NanoEngine;
 

@@ -260,7 +260,7 @@ public static class ResourceLoader
 					}
 					else
 					{
-						Buffer.BlockCopy(buffer, bufferView.ByteOffset, positions, 0, bufferView.ByteLength);	
+						System.Buffer.BlockCopy(buffer, bufferView.ByteOffset, positions, 0, bufferView.ByteLength);	
 					}
 				}
 			}
@@ -280,7 +280,7 @@ public static class ResourceLoader
 					}
 					else
 					{
-						Buffer.BlockCopy(buffer, bufferView.ByteOffset, normals, 0, bufferView.ByteLength);
+						System.Buffer.BlockCopy(buffer, bufferView.ByteOffset, normals, 0, bufferView.ByteLength);
 					}
 				}
 			}
@@ -315,13 +315,13 @@ public static class ResourceLoader
 					if(accessor.ComponentType == Schema.Accessor.ComponentTypeEnum.UNSIGNED_SHORT)
 					{
 						var tmp = new ushort[accessor.Count];
-						Buffer.BlockCopy(buffer, bufferView.ByteOffset, tmp, 0, bufferView.ByteLength);
+						System.Buffer.BlockCopy(buffer, bufferView.ByteOffset, tmp, 0, bufferView.ByteLength);
 						indices = tmp.Select(x => (uint)x).ToArray();
 					}
 					else if(accessor.ComponentType == Schema.Accessor.ComponentTypeEnum.UNSIGNED_INT)
 					{
 						var tmp = new uint[accessor.Count];
-						Buffer.BlockCopy(buffer, bufferView.ByteOffset, tmp, 0, bufferView.ByteLength);
+						System.Buffer.BlockCopy(buffer, bufferView.ByteOffset, tmp, 0, bufferView.ByteLength);
 						indices = tmp;
 					}
 					else

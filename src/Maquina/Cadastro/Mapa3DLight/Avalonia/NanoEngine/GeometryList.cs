@@ -1,5 +1,5 @@
 using System.Numerics;
-using Silk.NET.OpenGLES;
+using Silk.NET.OpenGL;
 
 namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia.NanoEngine;
 

@@ -7,7 +7,7 @@ namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia.NanoEngine;
 /// </summary>
 internal sealed class Indexer
 {
-    public static (Vector2[], ushort[]) ToIndexed(List<Vector2> points)
+    public static (Vector2[] vertices, ushort[] indices) ToIndexed(List<Vector2> points)
     {
         List<Vector2> indexedPoints = new List<Vector2>();
         Dictionary<Vector2, ushort> map = new Dictionary<Vector2, ushort>();

@@ -1,4 +1,4 @@
-using Silk.NET.OpenGLES;
+using Silk.NET.OpenGL;
 using System;
 using System.Collections.Generic;
 using System.Numerics;

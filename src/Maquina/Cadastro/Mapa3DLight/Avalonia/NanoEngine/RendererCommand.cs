@@ -1,5 +1,5 @@
 using System.Drawing;
-using Silk.NET.OpenGLES;
+using Silk.NET.OpenGL;
 
 namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia.NanoEngine;
 
@@ -34,18 +34,18 @@ internal sealed class RendererCommand
         {
             // A null pointer means the index data is read from offset 0 of the bound element
             // buffer.
-            GPUContext.GL.DrawElements(vertexArray.GetPrimitive(), count, indexBuffer.ElementType, null);
+            GPUContext.GL.DrawElements((PrimitiveType)vertexArray.GetPrimitive(), count, indexBuffer.ElementType, null);
         }
         else
         {
-            GPUContext.GL.DrawArrays(vertexArray.GetPrimitive(), 0, (uint)count);
+            GPUContext.GL.DrawArrays((PrimitiveType)vertexArray.GetPrimitive(), 0, (uint)count);
         }
     }
 
     public static void DispatchTriangles(uint count)
     {
         // count is a number of triangles, so count 2 issues 6 vertices.
-        GPUContext.GL.DrawArrays(Silk.NET.OpenGLES.PrimitiveType.Triangles, 0, 3 * count);
+        GPUContext.GL.DrawArrays(Silk.NET.OpenGL.PrimitiveType.Triangles, 0, 3 * count);
     }
 
     public static void ClearColor(float r, float g, float b, float a)

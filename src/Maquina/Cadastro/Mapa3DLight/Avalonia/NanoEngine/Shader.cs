@@ -1,7 +1,7 @@
 using System.Numerics;
 using System.Runtime.InteropServices;
 
-using Silk.NET.OpenGLES;
+using Silk.NET.OpenGL;
 
 namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia.NanoEngine;
 
@@ -69,7 +69,7 @@ public partial class Shader : IDisposable
 		GPUContext.GL.LinkProgram(spo);
 
         int success = default;
-        GPUContext.GL.GetProgram(spo, GLEnum.LinkStatus, ref success);
+        GPUContext.GL.GetProgram(spo, GLEnum.LinkStatus, out success);
 		if(success == 0)
 		{
 			throw new Exception($"Program failed to link with error: {GPUContext.GL.GetProgramInfoLog(spo)}");
@@ -164,6 +164,18 @@ public partial class Shader : IDisposable
 			GPUContext.GL.DeleteProgram(spo);
 			GPUObjectManager.Free(GPUObjectType.Shader, spo);
 		}
+	}
+
+	/// <summary>
+	/// Writes the name as NUL-terminated ASCII into the buffer that Init allocates, so uniform
+	/// lookups allocate nothing; the pointer is valid until the next call.
+	/// </summary>
+	static unsafe byte* StringToChar(string name)
+	{
+		byte* chars = (byte*)unmanagedBuffer;
+		int length = System.Text.Encoding.ASCII.GetBytes(name, new Span<byte>(chars, bufferSize - 1));
+		chars[length] = 0;
+		return chars;
 	}
 
 	string GetVersionDirective()

@@ -1,6 +1,6 @@
-using Silk.NET.OpenGLES;
+using Silk.NET.OpenGL;
 using System.Diagnostics;
-using static Silk.NET.OpenGLES.GLOverloads;
+using static Silk.NET.OpenGL.GLOverloads;
 
 
 namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia.NanoEngine;
@@ -71,7 +71,7 @@ public class Texture : IDisposable
     public unsafe Texture(uint width, uint height, TextureSampling textureSampling)
     {
         uint[] tbos = new uint[1];
-        GenTextures(GPUContext.GL, 1, tbos);
+        GPUContext.GL.GenTextures(1, tbos);
         tbo = tbos[0];
 
         GPUContext.GL.BindTexture(TextureTarget.Texture2D, tbo);
@@ -99,7 +99,7 @@ public class Texture : IDisposable
     public unsafe Texture(ImageData image, TextureSampling textureSampling)
     {
         uint[] tbos = new uint[1];
-        GenTextures(GPUContext.GL, 1, tbos);
+        GPUContext.GL.GenTextures(1, tbos);
         tbo = tbos[0];
 
         GPUContext.GL.BindTexture(TextureTarget.Texture2D, tbo);
@@ -142,7 +142,7 @@ public class Texture : IDisposable
         Debug.Assert(images.Length == 6, "Skybox without 6 images");
 
         uint[] tbos = new uint[1];
-        GenTextures(GPUContext.GL, 1, tbos);
+        GPUContext.GL.GenTextures(1, tbos);
         tbo = tbos[0];
 
         GPUContext.GL.BindTexture(TextureTarget.TextureCubeMap, tbo);
@@ -208,7 +208,7 @@ public class Texture : IDisposable
     {
         uint[] tbos = new uint[] { tbo };
 
-        DeleteTextures(GPUContext.GL, 1, tbos);
+        GPUContext.GL.DeleteTextures(1, tbos);
         
         GPUObjectManager.Free(GPUObjectType.Texture, tbo);
     }

@@ -1,3 +1,5 @@
+using System.Runtime.CompilerServices;
+
 namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia.NanoEngine;
 
 /// <summary>
@@ -43,6 +45,12 @@ internal sealed class UnsafeArray<T> where T : unmanaged
     public T this[uint index] { get => array[index]; set => array[index] = value; }
     
     public T[] GetArray() { return array; }
+
+    /// <summary>
+    /// Address of the first element, unpinned as in Batch: use it at once, before the array can
+    /// grow or move.
+    /// </summary>
+    public unsafe T* GetPointer() { return (T*)Unsafe.AsPointer(ref array[0]); }
 
     /// <summary>
     /// Bytes in use, which is the value to pass to a GPU buffer upload.

@@ -1,6 +1,6 @@
-using Silk.NET.OpenGLES;
+using Silk.NET.OpenGL;
 using System.Diagnostics;
-using static Silk.NET.OpenGLES.GLOverloads;
+using static Silk.NET.OpenGL.GLOverloads;
 
 namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia.NanoEngine;
 
@@ -21,7 +21,7 @@ public class VertexArray : IDisposable
     public VertexArray(Primitive primitive)
     {
         uint[] vaos = new uint[1];
-        GenVertexArrays(GPUContext.GL, 1, vaos);
+        GPUContext.GL.GenVertexArrays(1, vaos);
         vao = vaos[0];
         this.primitive = primitive;
         vertexBuffers = new List<VertexBuffer>();
@@ -39,7 +39,7 @@ public class VertexArray : IDisposable
         {
             disposed = true;
             uint[] vaos = new uint[] { vao };
-            DeleteVertexArrays(GPUContext.GL, 1, vaos);
+            GPUContext.GL.DeleteVertexArrays(1, vaos);
             
             foreach (VertexBuffer vb in vertexBuffers)
                 vb.Dispose();
@@ -96,7 +96,7 @@ public class VertexArray : IDisposable
                     void* intOffset = (void*)element.Offset;
                     GPUContext.GL.VertexAttribIPointer(vertexBufferIndex,
                                                        element.GetComponentCount(),
-                                                       ShaderTypeToOpenGLType(element.Type),
+                                                       (VertexAttribIType)ShaderTypeToOpenGLType(element.Type),
                                                        layout.GetStride(),
                                                        intOffset);
                     vertexBufferIndex++;

@@ -1,5 +1,5 @@
-using Silk.NET.OpenGLES;
-using static Silk.NET.OpenGLES.GLOverloads;
+using Silk.NET.OpenGL;
+using static Silk.NET.OpenGL.GLOverloads;
 
 namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia.NanoEngine;
 
@@ -19,7 +19,7 @@ public class VertexBuffer : IDisposable
     public unsafe VertexBuffer(void* vertices, uint size, Buffer.Type type, BufferLayout layout)
     {
         uint[] vbos = new uint[1];
-        GenBuffers(GPUContext.GL, 1, vbos);
+        GPUContext.GL.GenBuffers(1, vbos);
         vbo = vbos[0];
         GPUContext.GL.BindBuffer(BufferTargetARB.ArrayBuffer, vbo);
         GPUContext.GL.BufferData(BufferTargetARB.ArrayBuffer, size, vertices, Buffer.BufferType[(int)type]);
@@ -35,7 +35,7 @@ public class VertexBuffer : IDisposable
     public unsafe VertexBuffer(uint size, Buffer.Type type, BufferLayout layout)
     {
         uint[] vbos = new uint[1];
-        GenBuffers(GPUContext.GL, 1, vbos);
+        GPUContext.GL.GenBuffers(1, vbos);
         vbo = vbos[0];
         GPUContext.GL.BindBuffer(BufferTargetARB.ArrayBuffer, vbo);
         GPUContext.GL.BufferData(BufferTargetARB.ArrayBuffer, size, null, Buffer.BufferType[(int)type]);
@@ -53,7 +53,7 @@ public class VertexBuffer : IDisposable
             dispose = true;
 
             uint[] vbos = new uint[] { vbo }; 
-            DeleteBuffers(GPUContext.GL, 1, vbos);
+            GPUContext.GL.DeleteBuffers(1, vbos);
             
             GPUObjectManager.Free(GPUObjectType.VertexBuffer, vbo);
         }

@@ -5,7 +5,7 @@ using System.Numerics;
 using StbTrueTypeSharp;
 using static StbTrueTypeSharp.StbTrueType;
 
-namespace Solribex.Apresentacao.Engine3D.Renderer;
+namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia.NanoEngine;
 
 public partial class Font : IDisposable
 {
@@ -237,6 +237,26 @@ public partial class Font : IDisposable
         charInfo.Height = Math.Abs(y1 - y0);
 
         return charInfo;
+    }
+
+    /// <summary>
+    /// Renders one character as an 8-bit coverage bitmap of charInfo's size, row by row from the
+    /// top. A glyph with no area, such as the space, gives null.
+    /// </summary>
+    private unsafe byte[] GetCharacterBitmap(FontData fontData, int c, out CharInfo charInfo)
+    {
+        charInfo = GetCharacterMetrics(fontData, c);
+        if (charInfo.Width == 0 || charInfo.Height == 0)
+            return null;
+
+        byte[] bitmap = new byte[charInfo.Width * charInfo.Height];
+        fixed (byte* output = bitmap)
+        {
+            stbtt_MakeCodepointBitmap(fontData.Info, output, charInfo.Width, charInfo.Height, charInfo.Width,
+                                      fontData.Scale, fontData.Scale, c);
+        }
+
+        return bitmap;
     }
 
     /// <summary>

@@ -110,15 +110,19 @@ internal sealed class MapHost
     }
 
     /// <summary>
-    /// Runs the change on the UI thread, then returns the next frame the control draws.
+    /// Runs the change on the UI thread and returns the next frame the control draws. A change
+    /// must bring that frame about through the map's render callback; with no change the frame
+    /// is asked for here.
     /// </summary>
     public Task<Frame> Frame(Action<IMapa3DLight>? change = null)
     {
         return OnUi(async () =>
         {
-            change?.Invoke(Map);
             Control.NextFrame = new TaskCompletionSource<Frame>();
-            Control.RequestNextFrameRendering();
+            if (change != null)
+                change(Map);
+            else
+                Control.RequestNextFrameRendering();
             return await Control.NextFrame.Task.WaitAsync(TimeSpan.FromSeconds(20));
         });
     }

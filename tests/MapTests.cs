@@ -159,15 +159,24 @@ public sealed class MapTests
     public async Task OverlayShowsTheFiguresAndHidesWhenDisabled()
     {
         MapHost host = await MapHost.Open();
+        bool pressed = false;
         Frame before = await host.Frame();
         Frame after = await host.Frame(map => map.SetUIPropertie(UIProperties.Velocidade, 88.25f));
-        Frame hidden = await host.Frame(map => map.SetUIRender(false));
+        Frame hidden = await host.Frame(map =>
+        {
+            map.SetUIButtonCallback(UIButton.Voltar, element => pressed = true);
+            map.SetUIRender(false);
+        });
+        // A hidden overlay takes no input either.
+        await host.Pointer(InputElement.PointerPressedEvent, 385, 15);
+        await host.Pointer(InputElement.PointerReleasedEvent, 385, 15);
         await host.Close();
 
         // The panel sits at the top left, brighter than the map behind it.
         Assert.True(before.At(12, 12).X > Background.X + 0.03f);
         Assert.NotEqual(Region(before, 10, 10, 250, 250), Region(after, 10, 10, 250, 250));
         AssertColor(Background, hidden.At(12, 12));
+        Assert.False(pressed);
     }
 
     [Fact]
@@ -175,11 +184,13 @@ public sealed class MapTests
     {
         MapHost host = await MapHost.Open();
         List<string> pressed = new List<string>();
-        Frame normal = await host.Frame(map =>
+        await MapHost.OnUi(() =>
         {
-            map.SetUIButtonCallback(UIButton.Voltar, element => pressed.Add(new string(element.Text)));
-            map.SetUIButtonCallback(UIButton.Ligar, element => pressed.Add("wrong button"));
+            host.Map.SetUIButtonCallback(UIButton.Voltar, element => pressed.Add(new string(element.Text)));
+            host.Map.SetUIButtonCallback(UIButton.Ligar, element => pressed.Add("wrong button"));
+            return Task.CompletedTask;
         });
+        Frame normal = await host.Frame();
         await host.Pointer(InputElement.PointerMovedEvent, 385, 15);
         Frame hover = await host.Frame();
         await host.Pointer(InputElement.PointerPressedEvent, 385, 15);

@@ -64,14 +64,14 @@ internal sealed class App : Application
         // No range holds 99, so this one is drawn in the neutral colour.
         map.AddPolygonImmutable(Polygon((60, -120), (150, -120), (150, -40), (60, -40)), 99);
 
-        map.AddCircleImmutable(new Point2D(-20, -80), 16, 5);
-        map.AddCircleImmutable(new Point2D(0, -80), 16, 15);
-        map.AddCircleImmutable(new Point2D(20, -80), 16, 25);
+        map.AddCircleImmutable(new Point2D(-20, -80), 8, 5);
+        map.AddCircleImmutable(new Point2D(0, -80), 8, 15);
+        map.AddCircleImmutable(new Point2D(20, -80), 8, 25);
 
         map.AddLayer();
         map.SetLayer(1);
         map.AddPolygonImmutable(Polygon((-100, -100), (100, -100), (100, 100), (-100, 100)), 25);
-        map.AddCircleImmutable(new Point2D(0, 0), 40, 5);
+        map.AddCircleImmutable(new Point2D(0, 0), 20, 5);
         map.SetLayer(0);
 
         map.SetVehiclePosition(new Point2D(0, 0));

@@ -66,6 +66,7 @@ namespace glTFLoader.Schema
         }
 
         public int? BufferView { get; set; }
+        public int ByteOffset { get; set; }
         public ComponentTypeEnum ComponentType { get; set; }
         public int Count { get; set; }
         public TypeEnum Type { get; set; }

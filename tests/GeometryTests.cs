@@ -128,6 +128,17 @@ public sealed class GeometryTests
         Assert.Equal(
             new[] { "5,5 6,5 6,6", "6,6 5,6 5,5", "9,9 8,9 8,8" },
             Triangles(list).Order());
+
+        // A removal after the lists were built, and a geometry that grows in place, show in
+        // the next lists.
+        list.Remove(third);
+
+        Assert.Equal(new[] { "5,5 6,5 6,6", "6,6 5,6 5,5" }, Triangles(list).Order());
+
+        list.Replace(second, new float[] { 1, 1, 0, 2, 1, 0, 2, 2, 0, 1, 2, 0, 0, 0, 0 }, new ushort[] { 0, 1, 2, 2, 3, 0, 0, 1, 4 });
+
+        Assert.Equal(new[] { "1,1 2,1 0,0", "1,1 2,1 2,2", "2,2 1,2 1,1" }, Triangles(list).Order());
+        Assert.Equal(5u * 3, list.GetVertices().Count);
     }
 
     [Fact]
@@ -163,6 +174,19 @@ public sealed class GeometryTests
         Transform view = new Transform(new Vector3(100, 0, 0), Quaternion.Identity, Vector3.One);
 
         AssertNear(new Vector3(-8, 0, 0), view.RelativeTo(vehicle).Inverse().ApplyPoint(new Vector3(0, 8, 0)));
+
+        // With a different scale on each axis, ToRelative still undoes ApplyPoint.
+        Transform stretched = new Transform(new Vector3(1, 2, 3), Quaternion.CreateFromAxisAngle(Vector3.UnitZ, MathF.PI / 2), new Vector3(2, 3, 4));
+
+        AssertNear(point, stretched.ToRelative(stretched.ApplyPoint(point)));
+
+        // In a Z-up world, looking at the origin from -Y turns local +Z (the back) to -Y and local
+        // +Y to +Z.
+        Transform eye = new Transform(new Vector3(0, -10, 0), Quaternion.Identity, Vector3.One);
+        eye.LookAt(Vector3.Zero, Vector3.UnitZ);
+
+        AssertNear(new Vector3(0, -1, 0), Vector3.Transform(Vector3.UnitZ, eye.Rotation));
+        AssertNear(Vector3.UnitZ, Vector3.Transform(Vector3.UnitY, eye.Rotation));
     }
 
     private static BufferLayout PolygonLayout()

@@ -37,9 +37,27 @@ internal sealed class ReadbackMap : Mapa3DLightComponent
 {
     public TaskCompletionSource<Frame>? NextFrame;
 
+    /// <summary>
+    /// Engine code for the next frame, run after the map has drawn and before the read, while the
+    /// control's GL context is current.
+    /// </summary>
+    public Action? OnGl;
+
     protected override void OnOpenGlRender(GlInterface gl, int fb)
     {
         base.OnOpenGlRender(gl, fb);
+        try
+        {
+            OnGl?.Invoke();
+        }
+        catch (Exception e)
+        {
+            NextFrame?.TrySetException(e);
+        }
+        finally
+        {
+            OnGl = null;
+        }
 
         int width = (int)Bounds.Width;
         int height = (int)Bounds.Height;
@@ -112,13 +130,14 @@ internal sealed class MapHost
     /// <summary>
     /// Runs the change on the UI thread and returns the next frame the control draws. A change
     /// must bring that frame about through the map's render callback; with no change the frame
-    /// is asked for here.
+    /// is asked for here. gl runs in that frame with the GL context current.
     /// </summary>
-    public Task<Frame> Frame(Action<IMapa3DLight>? change = null)
+    public Task<Frame> Frame(Action<IMapa3DLight>? change = null, Action? gl = null)
     {
         return OnUi(async () =>
         {
             Control.NextFrame = new TaskCompletionSource<Frame>();
+            Control.OnGl = gl;
             if (change != null)
                 change(Map);
             else

@@ -80,13 +80,13 @@ public sealed class MapTests
     public async Task CirclesAreRoundAndColouredBySensor()
     {
         MapHost host = await OpenPlainMap();
-        Frame frame = await host.Frame(map => map.AddCircleImmutable(new Point2D(0, 100), 60, 25));
+        Frame frame = await host.Frame(map => map.AddCircleImmutable(new Point2D(0, 100), 30, 25));
         await host.Close();
 
         AssertColor(Green, frame.AtMap(0, 100));
-        AssertColor(Green, frame.AtMap(25, 100));
-        // The quad spans 60 units; its corner lies outside the circle.
-        AssertColor(Background, frame.AtMap(27, 127));
+        AssertColor(Green, frame.AtMap(28, 100));
+        // The quad spans the 60 unit diameter; its corner lies outside the circle.
+        AssertColor(Background, frame.AtMap(25, 125));
     }
 
     [Fact]
@@ -270,7 +270,7 @@ public sealed class MapTests
         return pixels.ToString();
     }
 
-    private static void AssertColor(Vector4 expected, Vector4 actual)
+    internal static void AssertColor(Vector4 expected, Vector4 actual)
     {
         Vector3 difference = Vector3.Abs(new Vector3(expected.X - actual.X, expected.Y - actual.Y, expected.Z - actual.Z));
         Assert.True(difference.X < 0.02f && difference.Y < 0.02f && difference.Z < 0.02f, $"expected {expected}, got {actual}");

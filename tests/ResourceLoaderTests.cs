@@ -96,6 +96,44 @@ public sealed class ResourceLoaderTests
         Assert.Equal((new System.Numerics.Vector4(1, 0, 0, 1), 0.25f, 1.0f), (material.Albedo, material.Metallic, material.Roughness));
     }
 
+    [Fact]
+    public void LoadModelReadsInterleavedAttributesAndLeavesAbsentNormalsZero()
+    {
+        // Position then normal for each vertex, 24 bytes apart, and the indices after them.
+        float[] vertices = { 0, 0, 0, 0, 0, 1, 1, 0, 0, 0, 1, 0, 0, 1, 0, 1, 0, 0 };
+        ushort[] indices = { 0, 1, 2 };
+        WriteFile("interleaved.bin", [.. MemoryMarshal.AsBytes<float>(vertices), .. MemoryMarshal.AsBytes<ushort>(indices)]);
+        WriteFile("interleaved.gltf", System.Text.Encoding.UTF8.GetBytes("""
+            {
+              "scenes": [{ "nodes": [0] }],
+              "nodes": [{ "name": "Triangle", "mesh": 0 }],
+              "meshes": [{ "name": "Tri", "primitives": [
+                { "attributes": { "POSITION": 0, "NORMAL": 1 }, "indices": 2, "material": 0 },
+                { "attributes": { "POSITION": 0 }, "indices": 2, "material": 0 }
+              ] }],
+              "materials": [{}],
+              "accessors": [
+                { "bufferView": 0, "byteOffset": 0, "componentType": 5126, "count": 3, "type": "VEC3" },
+                { "bufferView": 0, "byteOffset": 12, "componentType": 5126, "count": 3, "type": "VEC3" },
+                { "bufferView": 1, "componentType": 5123, "count": 3, "type": "SCALAR" }
+              ],
+              "bufferViews": [
+                { "buffer": 0, "byteOffset": 0, "byteLength": 72, "byteStride": 24 },
+                { "buffer": 0, "byteOffset": 72, "byteLength": 6 }
+              ],
+              "buffers": [{ "uri": "interleaved.bin", "byteLength": 78 }]
+            }
+            """));
+
+        NodeData triangle = Assert.Single(ResourceLoader.LoadModel(Path.Combine(folder, "interleaved.gltf")).Childern);
+
+        Assert.Equal(2, triangle.Meshes.Count);
+        Assert.Equal(new System.Numerics.Vector3(1, 0, 0), triangle.Meshes[0].Vertices![1].Position);
+        Assert.Equal(new System.Numerics.Vector3(1, 0, 0), triangle.Meshes[0].Vertices![2].Normal);
+        Assert.Equal(new System.Numerics.Vector3(0, 1, 0), triangle.Meshes[1].Vertices![2].Position);
+        Assert.Equal(System.Numerics.Vector3.Zero, triangle.Meshes[1].Vertices![2].Normal);
+    }
+
     private static void WriteFile(string name, byte[] data)
     {
         string path = Path.Combine(ResourceLoader.TemporaryPath, folder, name);

@@ -66,8 +66,11 @@ public static class ResourceLoader
         FontData fontData = new FontData();
 
         // The font bytes are kept in FontData.Data next to Info, because glyph queries read from
-        // the font data.
-        byte[] fontBuffer = File.ReadAllBytes(Path.Combine(tempPath, filePath));
+        // the font data. stb_truetype keeps a raw pointer to them, so they go on the pinned heap,
+        // where the garbage collector never moves them.
+        byte[] fileBuffer = File.ReadAllBytes(Path.Combine(tempPath, filePath));
+        byte[] fontBuffer = GC.AllocateUninitializedArray<byte>(fileBuffer.Length, pinned: true);
+        fileBuffer.CopyTo(fontBuffer, 0);
         //
         // Inicializando as fontes 
         //

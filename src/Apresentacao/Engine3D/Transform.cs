@@ -113,7 +113,9 @@ public struct Transform
     /// <returns></returns>
     public Vector3 ToRelative(Vector3 worldPoint)
     {
-        return Inverse().ApplyPoint(worldPoint);
+        // Undoes translation, then rotation, then scale: ApplyPoint's order reversed.
+        Transform t = Inverse();
+        return t.Scale * Vector3.Transform(worldPoint - Position, t.Rotation);
     }
     
     /// <summary>
@@ -133,8 +135,8 @@ public struct Transform
         t.Scale.Y = Math.Abs(Scale.Y) < Epsilon ? 0.0f : 1 / Scale.Y;
         t.Scale.Z = Math.Abs(Scale.Z) < Epsilon ? 0.0f : 1 / Scale.Z;
 
-        // Translação
-        t.Position = Vector3.Transform(Vector3.Multiply(t.Scale, -Position), t.Rotation);
+        // Translação: un-rotating comes before un-scaling.
+        t.Position = Vector3.Multiply(t.Scale, Vector3.Transform(-Position, t.Rotation));
         return t;
     }
     
@@ -201,9 +203,10 @@ public struct Transform
         // The local +Z axis is turned to point away from the target.
         var startRotation = QuaternionFromVectors(new Vector3(0, 0, 1), forward);
 
-        var rotatedUp = Vector3.Transform(worldUp, startRotation);
+        var rotatedUp = Vector3.Transform(new Vector3(0, 1, 0), startRotation);
 
-        // A second rotation rolls around forward so that the rotated up matches the computed up.
+        // A second rotation rolls around forward so that the rotated local up matches the computed
+        // up.
         var finalRotation = QuaternionFromVectors(rotatedUp, up);
 
         // Apply the final rotation

@@ -78,11 +78,15 @@ namespace Solribex.Apresentacao.Engine3D.Renderer
             GPUContext.GL.LinkProgram(spo);
 
             GPUContext.GL.GetProgram(spo, GLEnum.LinkStatus, out int success);
-            // A link failure throws with the program info log, and the program and shader objects
-            // created so far are left undeleted.
+            // A link failure throws with the program info log, after deleting the program and
+            // shader objects created so far.
             if (success == 0)
             {
-                throw new Exception("Program failed to link with error: " + GPUContext.GL.GetProgramInfoLog(spo));
+                string log = GPUContext.GL.GetProgramInfoLog(spo);
+                GPUContext.GL.DeleteProgram(spo);
+                GPUContext.GL.DeleteShader(vertex);
+                GPUContext.GL.DeleteShader(fragment);
+                throw new Exception("Program failed to link with error: " + log);
             }
 
             // Once linked, the shaders can be detached and deleted because the program keeps the
@@ -241,6 +245,7 @@ namespace Solribex.Apresentacao.Engine3D.Renderer
             string infoLog = GPUContext.GL.GetShaderInfoLog(shader);
             if (!string.IsNullOrWhiteSpace(infoLog))
             {
+                GPUContext.GL.DeleteShader(shader);
                 throw new Exception($"Error compiling shader of type {type}, failed with error {infoLog}");
             }
 

@@ -32,8 +32,7 @@ namespace Solribex.Apresentacao.Engine3D.Renderer
         public bool UseMipmap;
 
         /// <summary>
-        /// Hard and Smooth turn mipmap generation on, and Skybox turns it off while its
-        /// minification filter still asks for mipmaps.
+        /// All three turn mipmap generation on; Smooth and Skybox also filter between mipmaps.
         /// </summary>
         public static TextureSampling Hard()
         {
@@ -64,7 +63,7 @@ namespace Solribex.Apresentacao.Engine3D.Renderer
                 MinificationFilter = TextureFilter.LinearMipmapLinear,
                 MagnificationFilter = TextureFilter.Linear,
                 Clamp = TextureClamp.ClampToEdge,
-                UseMipmap = false
+                UseMipmap = true
             };
         }
     }
@@ -78,6 +77,7 @@ namespace Solribex.Apresentacao.Engine3D.Renderer
         private uint width;
         private uint height;
         private TextureTarget type;
+        private bool useMipmap;
 
         public uint Width => width;
         public uint Height => height;
@@ -152,6 +152,7 @@ namespace Solribex.Apresentacao.Engine3D.Renderer
             this.width = width;
             this.height = height;
             this.type = TextureTarget.Texture2D;
+            this.useMipmap = textureSampling.UseMipmap;
 
             GPUObjectManager.Alloc(GPUObjectType.Texture, tbo);
         }
@@ -173,8 +174,9 @@ namespace Solribex.Apresentacao.Engine3D.Renderer
             // Pinning keeps the managed pixel array from moving while GL reads it.
             fixed (byte* p = image.Data)
             {
-                // The upload expects tightly packed rows; the default unpack alignment of four
-                // bytes can skew RGB rows whose width times three is not a multiple of four.
+                // The rows are tightly packed, so the unpack alignment is one byte; the default
+                // of four would skew RGB rows whose width times three is not a multiple of four.
+                GPUContext.GL.PixelStore(PixelStoreParameter.UnpackAlignment, 1);
                 GPUContext.GL.TexImage2D(TextureTarget.Texture2D, 0, (int)formats[(int)image.ImageFormat], image.Width, image.Height, 0, formats[(int)image.ImageFormat], PixelType.UnsignedByte, p);
             }
 
@@ -215,6 +217,7 @@ namespace Solribex.Apresentacao.Engine3D.Renderer
 
             // The faces are assigned in array order from positive X onward, so the images must
             // follow GL face order and number at most six.
+            GPUContext.GL.PixelStore(PixelStoreParameter.UnpackAlignment, 1);
             for (int i = 0; i < images.Length; ++i)
             {
                 fixed (byte* p = images[i].Data)
@@ -258,12 +261,16 @@ namespace Solribex.Apresentacao.Engine3D.Renderer
 
         /// <summary>
         /// SetData always replaces the whole 2D image as RGBA bytes; the size argument is ignored,
-        /// so data must hold width times height times four bytes.
+        /// so data must hold width times height times four bytes. Mipmaps are rebuilt from it.
         /// </summary>
         public unsafe void SetData(void* data, uint size)
         {
             Bind(0);
             GPUContext.GL.TexSubImage2D(TextureTarget.Texture2D, 0, 0, 0, width, height, PixelFormat.Rgba, PixelType.UnsignedByte, data);
+            if (useMipmap)
+            {
+                GPUContext.GL.GenerateMipmap(TextureTarget.Texture2D);
+            }
         }
 
         /// <summary>

@@ -182,9 +182,13 @@ namespace Solribex.Apresentacao.Engine3D.Renderer
                 }
             }
 
-            // The vertex count comes from the most recent buffer only; a 480-byte buffer with a
-            // 24-byte stride gives 20 vertices.
-            count = vertexBuffer.GetSize() / layout.GetStride();
+            // The vertex count comes from the first buffer, the per-vertex one; a later one, such
+            // as per-instance matrices, leaves it. A 480-byte buffer with a 24-byte stride gives 20
+            // vertices.
+            if (vertexBuffers.Count == 0)
+            {
+                count = vertexBuffer.GetSize() / layout.GetStride();
+            }
             vertexBuffers.Add(vertexBuffer);
         }
 

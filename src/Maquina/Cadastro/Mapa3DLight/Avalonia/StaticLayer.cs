@@ -17,8 +17,8 @@ namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia
     {
         private LayerType layerType;
         /// <summary>
-        /// Unit quad centred on the origin; Add(Point2D, ...) scales it by radius and moves it to
-        /// the circle centre. Stride is 5 floats: position, uv, sensor.
+        /// Unit quad centred on the origin; Add(Point2D, ...) scales it by the diameter and moves
+        /// it to the circle centre. Stride is 5 floats: position, uv, sensor.
         /// </summary>
         private float[] quadVertices =
            [ //Local Pixel
@@ -159,10 +159,10 @@ namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia
 
             for (int i = 0; i < quadVertices.Length; i += 5)
             {
-                // Each quad corner at (+-0.5) times radius: radius 10 at (100, 50) gives corners
-                // from (95, 45) to (105, 55), so radius acts as the quad's full width.
-                quadVerticesBuffer[i]     = quadVertices[i] * radius + (float)postion.X;
-                quadVerticesBuffer[i + 1] = quadVertices[i + 1] * radius + (float)postion.Y;
+                // Each quad corner at (+-0.5) times the diameter: radius 10 at (100, 50) gives
+                // corners from (90, 40) to (110, 60).
+                quadVerticesBuffer[i]     = quadVertices[i] * 2.0f * radius + (float)postion.X;
+                quadVerticesBuffer[i + 1] = quadVertices[i + 1] * 2.0f * radius + (float)postion.Y;
                 quadVerticesBuffer[i + 4] = sensor;
             }
 

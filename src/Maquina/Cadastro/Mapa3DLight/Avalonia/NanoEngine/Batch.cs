@@ -58,12 +58,12 @@ namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia.NanoEngine
                 indexBuffer = new IndexBuffer(indexCount * 4, Buffer.Type.DynamicDraw);
                 vertexArray.SetIndexBuffer(indexBuffer);
 
-                indices = new ushort[indexCount];
+                indices = GC.AllocateArray<ushort>((int)indexCount, pinned: true);
             }
 
             // The CPU vertex array is in floats, so the stride in bytes is divided by 4; a 12-byte
             // stride gives 3 floats per vertex.
-            vertices = new float[vertexCount * (vertexStride / 4)];
+            vertices = GC.AllocateArray<float>((int)(vertexCount * (vertexStride / 4)), pinned: true);
             texturesSlots = new Texture[16];
         }
 
@@ -78,7 +78,7 @@ namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia.NanoEngine
             vertexArray = new VertexArray(primitive);
             vertexArray.AddVertexBuffer(vertexBuffer);
 
-            vertices = new float[vertexCount * (vertexStride / 4)];
+            vertices = GC.AllocateArray<float>((int)(vertexCount * (vertexStride / 4)), pinned: true);
             texturesSlots = new Texture[16];
         }
 
@@ -92,7 +92,7 @@ namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia.NanoEngine
         public unsafe void Begin()
         {
             // The pointers are kept after the fixed block ends; AddVertices and AddIndices write
-            // through them.
+            // through them, which is safe because the arrays live on the pinned heap.
             fixed (void* v = vertices)
             {
                 vertexPtr = (byte*)v;
@@ -145,9 +145,8 @@ namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia.NanoEngine
 
             if (indexSize != 0)
             {
-                // Offsets are bytes; dividing by 4 turns them into a float element index, and
-                // indices uses the same division.
-                fixed (void* i = &indices[indexOffset / 4])
+                // Offsets are bytes; the ushort indices take 2 bytes each.
+                fixed (void* i = &indices[indexOffset / 2])
                 {
                     indexBuffer?.SetData(i, indexSize, indexOffset);
 
@@ -233,7 +232,11 @@ namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia.NanoEngine
 
             if (found == -1)
             {
-                // Slots are not bounds-checked; the slot array holds 16 textures.
+                // With every slot taken, what is batched so far is drawn first, and the new
+                // texture starts the next batch.
+                if (currentTextureSlot == texturesSlots.Length)
+                    Flush();
+
                 texturesSlots[currentTextureSlot++] = texture;
                 return (int)(currentTextureSlot - 1);
             }
@@ -248,7 +251,7 @@ namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia.NanoEngine
 
             this.shader = shader;
 
-            // Sampler uniform i is bound to texture unit i, for maxTextureSlots units (32).
+            // Sampler uniform i is bound to texture unit i, for maxTextureSlots units (16).
             int[] indices = new int[maxTextureSlots];
             for (uint i = 0; i < maxTextureSlots; i++)
             {
@@ -306,7 +309,7 @@ namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia.NanoEngine
         uint maxIndexSize;
         uint vertexStride;
 
-        static uint maxTextureSlots = 32;
+        static uint maxTextureSlots = 16;
         Texture[] texturesSlots;
         uint currentTextureSlot;
 

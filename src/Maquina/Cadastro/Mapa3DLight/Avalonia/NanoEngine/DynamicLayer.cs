@@ -139,10 +139,10 @@ internal sealed class DynamicLayer
 
         for (int i = 0; i < quadVertices.Length; i += 5)
         {
-            // Offsets are scaled by radius, so the quad's side is radius and its half-width is
-            // radius / 2; radius 4 at (10, 0) gives x from 8 to 12.
-            quadVerticesBuffer[i + 0] = quadVertices[i + 0] * radius + (float)postion.X;
-            quadVerticesBuffer[i + 1] = quadVertices[i + 1] * radius + (float)postion.Y;
+            // Offsets are scaled by the diameter, so the quad's half-width is radius; radius 4 at
+            // (10, 0) gives x from 6 to 14.
+            quadVerticesBuffer[i + 0] = quadVertices[i + 0] * 2.0f * radius + (float)postion.X;
+            quadVerticesBuffer[i + 1] = quadVertices[i + 1] * 2.0f * radius + (float)postion.Y;
             quadVerticesBuffer[i + 4] = sensor;
         }
 
@@ -184,8 +184,8 @@ internal sealed class DynamicLayer
 
         for (int i = 0; i < quadVertices.Length; i += 5)
         {
-            quadVerticesBuffer[i + 0] = quadVertices[i + 0] * radius + (float)postion.X;
-            quadVerticesBuffer[i + 1] = quadVertices[i + 1] * radius + (float)postion.Y;
+            quadVerticesBuffer[i + 0] = quadVertices[i + 0] * 2.0f * radius + (float)postion.X;
+            quadVerticesBuffer[i + 1] = quadVertices[i + 1] * 2.0f * radius + (float)postion.Y;
             quadVerticesBuffer[i + 4] = sensor;
         }
 

@@ -108,8 +108,8 @@ public partial class Font : IDisposable
         {
             CharData data = chars[i];
             CharInfo charInfo = charsInfo[i];
-            // UVs come from the top-left layout coordinates, while WriteSubImageMonocromatic
-            // stores the rows flipped.
+            // UVs come from the top-left layout coordinates; SubTexture flips V, which matches
+            // the rows that WriteSubImageMonocromatic stores bottom-up.
             Vector2 min = new Vector2((float)data.X / atlas.Width,
                                       (float)data.Y / atlas.Height);
 
@@ -143,7 +143,11 @@ public partial class Font : IDisposable
     /// <returns></returns>
     public CharInfo GetChar(int unicode)
     {
-        // Only codepoints 32 to 127 map to an entry. Anything else is outside the list.
+        // Only codepoints 32 to 127 have an entry; anything else, such as a tab or an accented
+        // letter, takes the space's.
+        if (unicode < 32 || unicode - 32 >= charsInfo.Count)
+            unicode = 32;
+
         return charsInfo[unicode - 32];
     }
 

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 
 namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia.NanoEngine;
@@ -73,7 +74,7 @@ internal static class GPUObjectManager
 		} else {
 			gpuObject = new GPUObject(gpuObjectType, Thread.CurrentThread);
 			gpuObject.Alloc(objectID, new StackTrace(true).ToString());
-			gpuObjects.Add(new Tuple<GPUObjectType, int>(gpuObjectType, Environment.CurrentManagedThreadId), gpuObject);
+			gpuObjects.TryAdd(new Tuple<GPUObjectType, int>(gpuObjectType, Environment.CurrentManagedThreadId), gpuObject);
 		}
 	}
 
@@ -102,12 +103,13 @@ internal static class GPUObjectManager
 
 		foreach (List<GPUObject> gpuObjectList in objects.Values) {
 			foreach (GPUObject gpuObject in gpuObjectList) {
-				gpuObject.CheckLeaks(true);
+				gpuObject.CheckLeaks(Verbose);
 			}
 		}
 	}
 
-	private static Dictionary<Tuple<GPUObjectType, int>, GPUObject> gpuObjects = new Dictionary<Tuple<GPUObjectType, int>, GPUObject>();
+	// Concurrent, since each thread that makes GPU objects adds its own buckets.
+	private static ConcurrentDictionary<Tuple<GPUObjectType, int>, GPUObject> gpuObjects = new ConcurrentDictionary<Tuple<GPUObjectType, int>, GPUObject>();
 
 	public static bool Verbose {get;set;} = true;
 }

@@ -104,7 +104,11 @@ public static class ResourceLoader
 		FontData fontData = new();
 
 		var fullfilePath = Path.Combine(tempPath, filePath);
-		var fontBytes = File.ReadAllBytes(fullfilePath);
+		// stb_truetype keeps a raw pointer to the bytes, so they go on the pinned heap, where the
+		// garbage collector never moves them.
+		var fileBytes = File.ReadAllBytes(fullfilePath);
+		var fontBytes = GC.AllocateUninitializedArray<byte>(fileBytes.Length, pinned: true);
+		fileBytes.CopyTo(fontBytes, 0);
 		var fontInfo = new StbTrueType.stbtt_fontinfo();
 
 		fixed (byte* data = fontBytes)
@@ -141,7 +145,7 @@ public static class ResourceLoader
 	{
 		ImageData imageData = new();
 		var fullfilePath = Path.Combine(tempPath, filePath);
-		var fileStream = File.OpenRead(fullfilePath);
+		using var fileStream = File.OpenRead(fullfilePath);
 		// Every image is decoded to 4 channels, whatever its format on disk, which is why the
 		// format is always RGBA.
 		var image = ImageResult.FromStream(fileStream, ColorComponents.RedGreenBlueAlpha);
@@ -150,7 +154,6 @@ public static class ResourceLoader
 		imageData.Width = (uint)image.Width;
 		imageData.Height = (uint)image.Height;
         imageData.ImageFormat = ImageFormat.RGBA;
-		fileStream.Dispose();
 		return imageData;
 	}
 
@@ -247,7 +250,8 @@ public static class ResourceLoader
 			{
 				var accessor = gltf.Accessors[meshPrimitive.Attributes["POSITION"]];
 				// Buffer.BlockCopy counts bytes, so the copy assumes float data starting at the
-				// buffer view offset. The accessor's own byte offset is not applied.
+				// buffer view offset. Only an interleaved view is shared, so only there does the
+				// accessor's own byte offset apply.
 				positions = new float[accessor.Count * GetComponentCount(accessor.Type)];
 				if (accessor.BufferView != null)
 				{
@@ -255,8 +259,10 @@ public static class ResourceLoader
 					var buffer = buffers[bufferView.Buffer];
 					if(bufferView.ByteStride != null)
 					{
-						System.Diagnostics.Debug.WriteLine("Intervaled");
-						System.Diagnostics.Debug.Assert(false, "Intervaled");
+						// Interleaved: each element sits at its own stride, past the accessor's offset.
+						var elementSize = (int)GetComponentCount(accessor.Type) * sizeof(float);
+						for (var e = 0; e < accessor.Count; e++)
+							System.Buffer.BlockCopy(buffer, bufferView.ByteOffset + accessor.ByteOffset + e * (int)bufferView.ByteStride, positions, e * elementSize, elementSize);
 					}
 					else
 					{
@@ -275,8 +281,10 @@ public static class ResourceLoader
 					var buffer = buffers[bufferView.Buffer];
 					if(bufferView.ByteStride != null)
 					{
-						System.Diagnostics.Debug.WriteLine("Intervaled");
-						System.Diagnostics.Debug.Assert(false, "Intervaled");
+						// Interleaved: each element sits at its own stride, past the accessor's offset.
+						var elementSize = (int)GetComponentCount(accessor.Type) * sizeof(float);
+						for (var e = 0; e < accessor.Count; e++)
+							System.Buffer.BlockCopy(buffer, bufferView.ByteOffset + accessor.ByteOffset + e * (int)bufferView.ByteStride, normals, e * elementSize, elementSize);
 					}
 					else
 					{
@@ -285,10 +293,10 @@ public static class ResourceLoader
 				}
 			}
 
-			if(positions == null || normals == null) System.Diagnostics.Debug.Assert(false, "Invalid mesh format");
+			if(positions == null) System.Diagnostics.Debug.Assert(false, "Invalid mesh format");
 
 			// Positions and normals are paired by index, so each normal array must be at least as
-			// long as the positions array.
+			// long as the positions array. Normals are optional in glTF; without them they stay zero.
 			var vertices = new VertexData[positions!.Length / 3];
 			for(var i = 0; i < positions!.Length; i += 3)
 			{
@@ -296,9 +304,9 @@ public static class ResourceLoader
 				vertices[i/3].Position.Y = positions[i + 1];
 				vertices[i/3].Position.Z = positions[i + 2];
 
-				vertices[i/3].Normal.X = normals![i];
-				vertices[i/3].Normal.Y = normals![i + 1];
-				vertices[i/3].Normal.Z = normals![i + 2];
+				vertices[i/3].Normal.X = normals?[i] ?? 0.0f;
+				vertices[i/3].Normal.Y = normals?[i + 1] ?? 0.0f;
+				vertices[i/3].Normal.Z = normals?[i + 2] ?? 0.0f;
 			}
 
 			meshData.Vertices = vertices;

@@ -58,6 +58,8 @@ internal sealed class GeometryList
 	
 	public void Remove(uint id) {
 		geometries.Remove(id);
+		recalculateVertices = true;
+		recalculateIndices = true;
 	}
 
 	public UnsafeArray<float> GetVertices()
@@ -68,7 +70,7 @@ internal sealed class GeometryList
 			foreach (KeyValuePair<uint, Geometry> item in geometries)
 			{
 				if (item.Value.Vertices != null)
-					vertices.AppendRange(item.Value.Vertices.GetArray());
+					vertices.AppendRange(item.Value.Vertices.GetArray()[..(int)item.Value.Vertices.Count]);
 			}
 
 			recalculateVertices = false;
@@ -91,7 +93,7 @@ internal sealed class GeometryList
 				if (item.Value.Indices != null)
 				{
 					uint size = indices.Count;
-					indices.AppendRange(item.Value.Indices.GetArray());
+					indices.AppendRange(item.Value.Indices.GetArray()[..(int)item.Value.Indices.Count]);
 					for (uint i = size; i < indices.Count; i++)
 						indices[i] += offset;
 

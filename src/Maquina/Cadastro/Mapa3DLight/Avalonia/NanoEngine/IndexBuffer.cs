@@ -19,8 +19,8 @@ public class IndexBuffer : IDisposable
 		GPUContext.GL.BindBuffer(BufferTargetARB.ArrayBuffer, ibo);
 		GPUContext.GL.BufferData(BufferTargetARB.ArrayBuffer, size, indices, Buffer.BufferType[(int)type]);
 
-		// Count assumes 4 bytes per index, whatever ElementType says.
-		count = size / 4; // sizeof(unsigned int) -- GL_ELEMENT_ARRAY_BUFFER must be unsigned int or unsigned short
+		// Count follows ElementType: 2 bytes per unsigned short index, 4 per unsigned int.
+		count = size / IndexSize();
 		GPUObjectManager.Alloc(GPUObjectType.IndexBuffer, ibo);
 	}
 
@@ -32,7 +32,7 @@ public class IndexBuffer : IDisposable
 		GPUContext.GL.BindBuffer(BufferTargetARB.ArrayBuffer, ibo);
 		GPUContext.GL.BufferData(BufferTargetARB.ArrayBuffer, size, null, Buffer.BufferType[(int)type]);
 
-		count = size / 4; // sizeof(unsigned int) -- GL_ELEMENT_ARRAY_BUFFER must be unsigned int or unsigned short
+		count = size / IndexSize();
 		GPUObjectManager.Alloc(GPUObjectType.IndexBuffer, ibo);
 	}
 
@@ -74,7 +74,7 @@ public class IndexBuffer : IDisposable
 		else {
 			GPUContext.GL.BindBuffer(BufferTargetARB.ElementArrayBuffer, ibo);
 			GPUContext.GL.BufferSubData(BufferTargetARB.ElementArrayBuffer, 0, size, data);
-			count = size / 4; // sizeof(unsigned int) -- GL_ELEMENT_ARRAY_BUFFER must be unsigned int or unsigned short
+			count = size / IndexSize();
 		}
 	}
 
@@ -91,6 +91,14 @@ public class IndexBuffer : IDisposable
 			GPUContext.GL.BindBuffer(BufferTargetARB.ElementArrayBuffer, ibo);
 			GPUContext.GL.BufferSubData(BufferTargetARB.ElementArrayBuffer, offset, size, data);
 		}
+	}
+
+	/// <summary>
+	/// Indices are unsigned int or unsigned short.
+	/// </summary>
+	private uint IndexSize()
+	{
+		return ElementType == DrawElementsType.UnsignedInt ? 4u : 2u;
 	}
 
 	private uint ibo;        

@@ -47,16 +47,7 @@ public class IntList
 				// Doubling the need keeps growth amortized; for example, with 3 fields and Num 42
 				// the need is 129, so the new capacity is 258 ints.
 				int newCap = need * 2;
-				// Capacity 128 means data still lives in the inline buffer, so it is copied out to
-				// the heap rather than reallocated.
-				if (il.Cap == 128) { 
-					il.Data = (int*)Marshal.AllocHGlobal(newCap * 4);
-					fixed (int* fixedPointer = il.FixedBuffer) 
-						System.Buffer.MemoryCopy(fixedPointer, il.Data, newCap * 4, 128 * 4);
-					
-				} else {
-					il.Data = (int*)Marshal.ReAllocHGlobal((IntPtr)il.Data, (IntPtr)(newCap * 4));
-				}
+				il.Data = (int*)Marshal.ReAllocHGlobal((IntPtr)il.Data, (IntPtr)(newCap * 4));
 				il.Cap = newCap;
 			}
 		}
@@ -100,12 +91,11 @@ public class IntList
 	private void Create(int numFields) {
 		unsafe
 		{
-			fixed (int* p = il.FixedBuffer)
-				il.Data = p;
+			// The data starts on the unmanaged heap: the inline buffer moves with this object
+			// whenever the garbage collector compacts, and a pointer into it would go stale.
+			il.Data = (int*)Marshal.AllocHGlobal((1 << (7)) * 4);
 		}
 		il.Num = 0;
-		// The initial 128-int capacity is the value PushBack checks for to detect the inline
-		// buffer.
 		il.Cap = (1 << (7));
 		il.NumFields = numFields;
 		il.FreeElement = -1;

@@ -15,8 +15,7 @@ internal enum Capacity
 }
 
 /// <summary>
-/// Data may point into FixedBuffer while 128 ints suffice, so copying the struct can leave Data
-/// pointing into the old copy.
+/// Data points to unmanaged memory that IntList allocates; FixedBuffer is not used for it.
 /// </summary>
 public struct IntListData
 {

@@ -162,14 +162,15 @@ public static class ParticleSystem
         if (!initalized)
         {
             initalized = true;
-            emitters = new List<EmitterData>();
+            emitters ??= new List<EmitterData>();
             // Lets the shader set the point size per particle.
             GPUContext.GL.Enable(EnableCap.ProgramPointSize);
             LoadShaders();
         }
     }
     /// <summary>
-    /// Deinit keeps the emitter list. A later Init replaces it with an empty one.
+    /// Deinit keeps the emitter list, and a later Init goes on with it, so no emitter's GPU
+    /// objects are dropped.
     /// </summary>
     public static void Deinit()
     {

@@ -147,6 +147,10 @@ internal sealed class Renderer2D
     public static unsafe void DrawRect(Vector2 position, Vector2 size, Vector4 color, Texture texture, Vector2[] textureCoordinates)
     {
         Debug.Assert(rectBatch != null, "PrimitiveRender não inicializado...");
+        // Indices are ushort, so a batch that holds 65536 vertices is drawn before the next quad.
+        if (rectBatch!.GetIndexOffset() + 4 > ushort.MaxValue + 1)
+            rectBatch.Flush();
+
         var textureId = rectBatch!.AddTexture(texture);
         var transform = new Transform(new Vector3(position.X, position.Y, 0), Quaternion.Identity, new Vector3(size.X, size.Y, 1.0f));
 
@@ -170,8 +174,8 @@ internal sealed class Renderer2D
         rectVertices[3].UV = textureCoordinates[3];
         rectVertices[3].TextureID = textureId;
 
-        // Index values are offset by the number of vertices already in the batch. Past 65535
-        // vertices the ushort cast wraps around, which is below the 80000 vertex capacity.
+        // Index values are offset by the number of vertices already in the batch, which stays
+        // within the ushort range.
         for (var i = 0; i < 6; i++)
             indices[i] = (ushort)(rectBatch.GetIndexOffset() + baseIndices[i]);
 

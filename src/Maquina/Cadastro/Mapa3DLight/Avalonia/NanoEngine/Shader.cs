@@ -72,7 +72,11 @@ public partial class Shader : IDisposable
         GPUContext.GL.GetProgram(spo, GLEnum.LinkStatus, out success);
 		if(success == 0)
 		{
-			throw new Exception($"Program failed to link with error: {GPUContext.GL.GetProgramInfoLog(spo)}");
+			string log = GPUContext.GL.GetProgramInfoLog(spo);
+			GPUContext.GL.DeleteProgram(spo);
+			GPUContext.GL.DeleteShader(vertexShader);
+			GPUContext.GL.DeleteShader(fragmentShader);
+			throw new Exception($"Program failed to link with error: {log}");
 		}
 
 		// After a successful link the program keeps its compiled code, so the shader objects can
@@ -194,6 +198,7 @@ public partial class Shader : IDisposable
 		// Any non-blank info log is treated as an error, so compiler warnings also throw.
 		if(!string.IsNullOrWhiteSpace(infoLog))
 		{
+			GPUContext.GL.DeleteShader(shader);
 			throw new Exception($"Error compiling shader of type {type}, failed with error {infoLog}");
 		}
 		return shader;

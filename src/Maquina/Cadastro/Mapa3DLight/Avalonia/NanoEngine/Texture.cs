@@ -47,6 +47,7 @@ public class Texture : IDisposable
     private uint       width;
     private uint       height;
     private TextureTarget type;
+    private bool useMipmap;
 
     public uint Width => width;
     public uint Height => height;
@@ -89,6 +90,7 @@ public class Texture : IDisposable
         this.width = width;
         this.height = height;
         this.type = TextureTarget.Texture2D;
+        this.useMipmap = textureSampling.UseMipmap;
 
         GPUObjectManager.Alloc(GPUObjectType.Texture, tbo);
     }
@@ -107,6 +109,8 @@ public class Texture : IDisposable
         GPUContext.GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureWrapT, clamp[(int)(textureSampling.Clamp)]);
         GPUContext.GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMinFilter, filter[(int)(textureSampling.MinificationFilter)]);
         GPUContext.GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMagFilter, filter[(int)(textureSampling.MagnificationFilter)]);
+        // Rows are tightly packed, so an RGB row of any width starts right after the last one.
+        GPUContext.GL.PixelStore(PixelStoreParameter.UnpackAlignment, 1);
         fixed (byte* pData = image.Data)
         {
             GPUContext.GL.TexImage2D(TextureTarget.Texture2D,
@@ -152,6 +156,7 @@ public class Texture : IDisposable
         GPUContext.GL.TexParameter(TextureTarget.TextureCubeMap, TextureParameterName.TextureMinFilter, filter[(int)(textureSampling.MinificationFilter)]);
         GPUContext.GL.TexParameter(TextureTarget.TextureCubeMap, TextureParameterName.TextureMagFilter, filter[(int)(textureSampling.MagnificationFilter)]);
 
+        GPUContext.GL.PixelStore(PixelStoreParameter.UnpackAlignment, 1);
         for (int i = 0; i < images.Length; i++)
         {
             fixed (byte* pData = images[i].Data)
@@ -195,13 +200,15 @@ public class Texture : IDisposable
     }
 
     /// <summary>
-    /// Always overwrites the whole level-0 image as RGBA8 and ignores size. Binding uses unit 0,
-    /// which changes whatever was bound there.
+    /// Always overwrites the whole level-0 image as RGBA8 and ignores size, then rebuilds the
+    /// mipmaps if the texture has them. Binding uses unit 0, which changes whatever was bound there.
     /// </summary>
     public unsafe void SetData(void* data, uint size)
     {
         Bind(0);
         GPUContext.GL.TexSubImage2D(TextureTarget.Texture2D, 0, 0, 0, width, height, PixelFormat.Rgba, PixelType.UnsignedByte, data);
+        if (useMipmap)
+            GPUContext.GL.GenerateMipmap(TextureTarget.Texture2D);
     }
 
     public void Dispose()

@@ -71,9 +71,13 @@ public struct Transform
         return result;
     }
     
+    /// <summary>
+    /// Undoes ApplyPoint in reverse order: translation, then rotation, then scale.
+    /// </summary>
     public Vector3 ToRelative(Vector3 worldPoint)
     {
-        return Inverse().ApplyPoint(worldPoint);
+        Transform inverse = Inverse();
+        return inverse.Scale * Vector3.Transform(worldPoint - Position, inverse.Rotation);
     }
 
     public Transform Inverse()
@@ -84,9 +88,9 @@ public struct Transform
         outTransform.Scale.X = (Math.Abs(Scale.X) < Epsilon) ? 0.0f : 1.0f / Scale.X;
         outTransform.Scale.Y = (Math.Abs(Scale.Y) < Epsilon) ? 0.0f : 1.0f / Scale.Y;
         outTransform.Scale.Z = (Math.Abs(Scale.Z) < Epsilon) ? 0.0f : 1.0f / Scale.Z;
-        // Position is -R⁻¹(S⁻¹·P). The order here, scaling before rotating, is exact only for
-        // uniform scale.
-        outTransform.Position = Vector3.Transform(Vector3.Multiply(outTransform.Scale, -Position), outTransform.Rotation);
+        // Position is -S⁻¹(R⁻¹·P): un-rotating comes before un-scaling. Rotation and scale as a
+        // pair are exact only for uniform scale, so ToRelative maps points itself.
+        outTransform.Position = Vector3.Multiply(outTransform.Scale, Vector3.Transform(-Position, outTransform.Rotation));
 
         return outTransform;
     }
@@ -144,7 +148,7 @@ public struct Transform
         var y = Vector3.Cross(d, x);
 
         Quaternion q0 = QuaternionFromVectors(new Vector3(0, 0, 1.0f), d);
-        var ry = Vector3.Transform(worldUp, q0);
+        var ry = Vector3.Transform(new Vector3(0, 1.0f, 0), q0);
         Quaternion q1 = QuaternionFromVectors(ry, y);
         Rotation = Quaternion.Normalize(Quaternion.Multiply(q1, q0));
     }

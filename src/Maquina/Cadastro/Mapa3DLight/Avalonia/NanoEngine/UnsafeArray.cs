@@ -13,7 +13,7 @@ internal sealed class UnsafeArray<T> where T : unmanaged
 
     public UnsafeArray(int initialCapacity = 4)
     {
-        array = new T[initialCapacity];
+        array = GC.AllocateArray<T>(initialCapacity, pinned: true);
         count = 0;
     }
 
@@ -47,8 +47,8 @@ internal sealed class UnsafeArray<T> where T : unmanaged
     public T[] GetArray() { return array; }
 
     /// <summary>
-    /// Address of the first element, unpinned as in Batch: use it at once, before the array can
-    /// grow or move.
+    /// Address of the first element. The array lives on the pinned heap, so the address holds
+    /// until the array grows.
     /// </summary>
     public unsafe T* GetPointer() { return (T*)Unsafe.AsPointer(ref array[0]); }
 
@@ -68,6 +68,8 @@ internal sealed class UnsafeArray<T> where T : unmanaged
         while (newCapacity < minCapacity)
             newCapacity *= 2;
 
-        Array.Resize(ref array, newCapacity);
+        T[] grown = GC.AllocateArray<T>(newCapacity, pinned: true);
+        Array.Copy(array, grown, array.Length);
+        array = grown;
     }
 }

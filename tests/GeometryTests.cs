@@ -179,6 +179,7 @@ public sealed class GeometryTests
         Transform stretched = new Transform(new Vector3(1, 2, 3), Quaternion.CreateFromAxisAngle(Vector3.UnitZ, MathF.PI / 2), new Vector3(2, 3, 4));
 
         AssertNear(point, stretched.ToRelative(stretched.ApplyPoint(point)));
+        AssertNear(stretched.ToRelative(Vector3.Zero), stretched.Inverse().Position);
 
         // In a Z-up world, looking at the origin from -Y turns local +Z (the back) to -Y and local
         // +Y to +Z.

@@ -18,7 +18,7 @@ public sealed class EngineTests
     [Fact]
     public async Task TheRendererDrawsPastTheIndexRangeAndTheSlotCountOfOneBatch()
     {
-        MapHost host = await OpenPlainMap();
+        MapHost host = await MapTests.OpenPlainMap();
         List<Texture> textures = new List<Texture>();
         Frame frame = await host.Frame(gl: () =>
         {
@@ -47,7 +47,7 @@ public sealed class EngineTests
     [Fact]
     public async Task TexturesShowWhatWasUploaded()
     {
-        MapHost host = await OpenPlainMap();
+        MapHost host = await MapTests.OpenPlainMap();
         Frame frame = await host.Frame(gl: () =>
         {
             // A 64 x 64 texture filled after it was made, drawn at 4 x 4, is read from its mipmaps.
@@ -77,7 +77,7 @@ public sealed class EngineTests
     [Fact]
     public async Task APartialUploadReplacesOnlyItsOwnIndices()
     {
-        MapHost host = await OpenPlainMap();
+        MapHost host = await MapTests.OpenPlainMap();
         Frame frame = await host.Frame(gl: () =>
         {
             Shader shader = new Shader(ResourceLoader.LoadText("Assets/polygon.vs"), ResourceLoader.LoadText("Assets/polygon.fs"));
@@ -114,7 +114,7 @@ public sealed class EngineTests
     [Fact]
     public async Task BuffersCountTheirOwnElements()
     {
-        MapHost host = await OpenPlainMap();
+        MapHost host = await MapTests.OpenPlainMap();
         (uint indices, uint vertices) counts = default;
         await host.Frame(gl: () =>
         {
@@ -137,7 +137,7 @@ public sealed class EngineTests
     [Fact]
     public async Task TextOutsideTheAtlasIsMeasuredAsSpaces()
     {
-        MapHost host = await OpenPlainMap();
+        MapHost host = await MapTests.OpenPlainMap();
         (float plain, float other) widths = default;
         await host.Frame(gl: () =>
         {
@@ -149,17 +149,6 @@ public sealed class EngineTests
 
         Assert.True(widths.plain > 0);
         Assert.Equal(widths.plain, widths.other);
-    }
-
-    private static async Task<MapHost> OpenPlainMap()
-    {
-        MapHost host = await MapHost.Open();
-        await host.Frame(map =>
-        {
-            map.SetUIRender(false);
-            map.SetVehicleVisible(false);
-        });
-        return host;
     }
 
     private static void Begin()

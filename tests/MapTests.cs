@@ -230,7 +230,7 @@ public sealed class MapTests
         AssertColor(Blend(new Vector4(0.15f, 0.35f, 0.6f, 0.9f)), frame.At(585, 15));
     }
 
-    private static async Task<MapHost> OpenPlainMap()
+    internal static async Task<MapHost> OpenPlainMap()
     {
         MapHost host = await MapHost.Open();
         await host.Frame(map =>

@@ -130,8 +130,9 @@ public class VertexArray : IDisposable
             }
         }
 
-        // The count comes from the first buffer, the per-vertex one; a later one, such as per-instance
-        // matrices, leaves it. For example, 480 bytes with a 24-byte stride gives 20 vertices.
+        // The count comes from the first buffer, the per-vertex one; a later one, such as
+        // per-instance matrices, leaves it. For example, 480 bytes with a 24-byte stride gives 20
+        // vertices.
         if (vertexBuffers.Count == 0)
             count = vertexBuffer.GetSize() / layout.GetStride();
         vertexBuffers.Add(vertexBuffer);

@@ -117,12 +117,12 @@ namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia
             NanoEngine.Time.End();
             NanoEngine.Time.Begin();
 
-            float gooeyScale = GetScale();
+            float scale = GetScale();
             // Clamped to at least 1 so a collapsed layout never gives a zero-sized viewport.
-            int fbWidth = Math.Max(1, (int)(Bounds.Width * gooeyScale));
-            int fbHeigth = Math.Max(1, (int)(Bounds.Height * gooeyScale));
+            int fbWidth = Math.Max(1, (int)(Bounds.Width * scale));
+            int fbHeight = Math.Max(1, (int)(Bounds.Height * scale));
 
-            NanoEngine.RendererCommand.Viewport(0, 0, fbWidth, fbHeigth);
+            NanoEngine.RendererCommand.Viewport(0, 0, fbWidth, fbHeight);
 
             mapa3DImplementation.Render();
 

@@ -52,8 +52,7 @@ public partial class Font : IDisposable
             charData.Y = cposy;
             charData.Width = characterMetrics.Width;
             charData.Height = characterMetrics.Height;
-            // This holds the codepoint. The real glyph index is looked up later.
-            charData.GlyphIndex = i;
+            charData.Codepoint = i;
             chars.Add(charData);
 
             atlasCurrentWidth = Math.Max(cposx + characterMetrics.Width + CHARACTER_MARGIN, atlasCurrentWidth);
@@ -80,7 +79,7 @@ public partial class Font : IDisposable
             CharData data = chars[i];
 
             // Gera e aplica como sub imagem no buffer principal
-            byte[] charBuffer = GetCharacterBitmap(fontData, data.GlyphIndex, out CharInfo charInfo);
+            byte[] charBuffer = GetCharacterBitmap(fontData, data.Codepoint, out CharInfo charInfo);
 
             if (charBuffer != null)
             {
@@ -209,9 +208,9 @@ public partial class Font : IDisposable
     private unsafe CharInfo GetCharacterMetrics(FontData fontData, int c)
     {
         CharInfo charInfo = new CharInfo();
-        int codepoint = stbtt_FindGlyphIndex(fontData.Info, c);
+        int glyphIndex = stbtt_FindGlyphIndex(fontData.Info, c);
         // Glyph index 0 means the font lacks the character, so it gets zero size and advance.
-        if (codepoint == 0)
+        if (glyphIndex == 0)
         {
             charInfo.Width = 0;
             charInfo.Height = 0;
@@ -223,7 +222,7 @@ public partial class Font : IDisposable
 
         int advance = 0;
         int leftSideBearing = 0;
-        stbtt_GetGlyphHMetrics(fontData.Info, codepoint, &advance, &leftSideBearing);
+        stbtt_GetGlyphHMetrics(fontData.Info, glyphIndex, &advance, &leftSideBearing);
         // The advance is scaled to pixels and rounded half up.
         advance = (int)(advance * fontData.Scale + 0.5f);
         charInfo.Advance = advance;
@@ -232,7 +231,7 @@ public partial class Font : IDisposable
         int y0 = 0;
         int x1 = 0;
         int y1 = 0;
-        stbtt_GetGlyphBitmapBox(fontData.Info, codepoint, fontData.Scale, fontData.Scale, &x0, &y0, &x1, &y1);
+        stbtt_GetGlyphBitmapBox(fontData.Info, glyphIndex, fontData.Scale, fontData.Scale, &x0, &y0, &x1, &y1);
 
         charInfo.BearingX = x0;
         // stb's y axis grows downward, so y0 is negative for parts above the baseline.
@@ -279,18 +278,18 @@ public partial class Font : IDisposable
         byte[] bufferB, int wB, int hB,
         int x, int y)
     {
-        int m = wA * hA;
-        int imageSize = 1;
+        int sizeA = wA * hA;
+        int pixelSize = 1;
         for (int j = 0; j < hB; j++)
         {
             for (int i = 0; i < wB; i++)
             {
 
                 // Rows are written bottom-up, so layout row y+j lands at row hA-1-(y+j).
-                int indexA = ((hA - 1) - (y + j)) * imageSize * wA + (x + i) * imageSize;
-                int indexB = (j) * imageSize * wB + i * imageSize;
+                int indexA = ((hA - 1) - (y + j)) * pixelSize * wA + (x + i) * pixelSize;
+                int indexB = (j) * pixelSize * wB + i * pixelSize;
                 // Only the upper bound of the buffer is checked here.
-                if (indexA < m)
+                if (indexA < sizeA)
                 {
                     bufferA[indexA] = bufferB[indexB];
                 }
@@ -322,6 +321,6 @@ public partial class Font : IDisposable
         public int Y;
         public int Width;
         public int Height;
-        public int GlyphIndex;
+        public int Codepoint;
     }
 }

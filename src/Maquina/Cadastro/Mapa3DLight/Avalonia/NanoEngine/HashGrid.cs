@@ -15,18 +15,18 @@ internal sealed class HashGrid
 	/// <summary>
 	/// The cell edge is twice this value, 200 units.
 	/// </summary>
-	public float HalfSize => size;
+	public float HalfSize => halfSize;
 
 	public void Add(float[] vertices, ushort[] indices)
 	{
 		// Cells are centred on multiples of 200. For example, x = 150 gives floor(250 / 200) = 1,
 		// and x = -100 gives cell 0.
-		int x = (int)MathF.Floor((vertices[0] + size) / (2f * size));
-		int y = (int)MathF.Floor((vertices[1] + size) / (2f * size));
+		int x = (int)MathF.Floor((vertices[0] + halfSize) / (2f * halfSize));
+		int y = (int)MathF.Floor((vertices[1] + halfSize) / (2f * halfSize));
 
 		int v;
 		int hash = HashCoordinate(x, y);
-		if (telemetries.TryGetValue(hash, out v))
+		if (cells.TryGetValue(hash, out v))
 		{
 			this.vertices[v].AppendRange(vertices);
 			this.indices[v].AppendRange(indices);
@@ -43,7 +43,7 @@ internal sealed class HashGrid
 			this.indices.Add(new UnsafeArray<ushort>(1024));
 			this.indices[v].AppendRange(indices);
 
-			telemetries[hash] = v;
+			cells[hash] = v;
 		}
 	}
 
@@ -53,12 +53,12 @@ internal sealed class HashGrid
 	/// </summary>
 	public ushort GetIndexOffset(float x, float y)
 	{
-		int xHash = (int)MathF.Floor((x + size) / (2f * size));
-		int yHash = (int)MathF.Floor((y + size) / (2f * size));
+		int xHash = (int)MathF.Floor((x + halfSize) / (2f * halfSize));
+		int yHash = (int)MathF.Floor((y + halfSize) / (2f * halfSize));
 
 		int t;
 		int hash = HashCoordinate(xHash, yHash);
-		if (telemetries.TryGetValue(hash, out t))
+		if (cells.TryGetValue(hash, out t))
 		{
 			return (ushort)(vertices[t].GetSize() / (uint)vertexSize);
 		
@@ -67,27 +67,27 @@ internal sealed class HashGrid
 
 	public bool Check(float x, float y)
 	{
-		int xHash = (int)MathF.Floor((x + size) / (2f * size));
-		int yHash = (int)MathF.Floor((y + size) / (2f * size));
+		int xHash = (int)MathF.Floor((x + halfSize) / (2f * halfSize));
+		int yHash = (int)MathF.Floor((y + halfSize) / (2f * halfSize));
 
-		return telemetries.ContainsKey(HashCoordinate(xHash, yHash));
+		return cells.ContainsKey(HashCoordinate(xHash, yHash));
 	}
 
 	public UnsafeArray<float> GetVertices(float x, float y)
 	{
-		int xHash = (int)MathF.Floor((x + size) / (2f * size));
-		int yHash = (int)MathF.Floor((y + size) / (2f * size));
+		int xHash = (int)MathF.Floor((x + halfSize) / (2f * halfSize));
+		int yHash = (int)MathF.Floor((y + halfSize) / (2f * halfSize));
 
 		// Throws KeyNotFoundException if the cell is empty; Check first.
-		return vertices[telemetries[HashCoordinate(xHash, yHash)]];
+		return vertices[cells[HashCoordinate(xHash, yHash)]];
 	}
 
 	public UnsafeArray<ushort> GetIndices(float x, float y)
 	{
-		int xHash = (int)MathF.Floor((x + size) / (2f * size));
-		int yHash = (int)MathF.Floor((y + size) / (2f * size));
+		int xHash = (int)MathF.Floor((x + halfSize) / (2f * halfSize));
+		int yHash = (int)MathF.Floor((y + halfSize) / (2f * halfSize));
 
-		return indices[telemetries[HashCoordinate(xHash, yHash)]];
+		return indices[cells[HashCoordinate(xHash, yHash)]];
 	}
 
 	private int HashCoordinate(int x, int y) {
@@ -97,8 +97,8 @@ internal sealed class HashGrid
 	}
 
 	private uint vertexSize;
-	private float size = 100;
-	private Dictionary<int, int> telemetries = new Dictionary<int, int>();
+	private float halfSize = 100;
+	private Dictionary<int, int> cells = new Dictionary<int, int>();
 	private List<UnsafeArray<float>> vertices = new List<UnsafeArray<float>>();
 	private List<UnsafeArray<ushort>> indices = new List<UnsafeArray<ushort>>();
 }

@@ -20,8 +20,8 @@ internal sealed class RendererCommand
     public static void Draw(VertexArray vertexArray)
     {
         // An indexed array draws its index count; otherwise it draws its vertex count.
-        var indexBuffer = vertexArray.HasIndexBuffer() ? vertexArray.GetIndexBuffer()!.GetCount() : vertexArray.GetCount();
-        Draw(vertexArray, indexBuffer);
+        var count = vertexArray.HasIndexBuffer() ? vertexArray.GetIndexBuffer()!.GetCount() : vertexArray.GetCount();
+        Draw(vertexArray, count);
     }
 
     public static unsafe void Draw(VertexArray vertexArray, uint count)

@@ -68,14 +68,14 @@ internal struct StringBuilder
         var total_seconds = (int) MathF.Floor(seconds);
         var hours = total_seconds / 3600;
         var minutes = (total_seconds % 3600) / 60;
-        var total_hours_seconds = total_seconds % 60;
+        var remaining_seconds = total_seconds % 60;
         Append((hours / 10).ToString());
         Append((hours % 10).ToString());
         Append(':');
         Append((minutes / 10).ToString());
         Append((minutes % 10).ToString());
         Append(':');
-        Append((total_hours_seconds / 10).ToString());
-        Append((total_hours_seconds % 10).ToString());
+        Append((remaining_seconds / 10).ToString());
+        Append((remaining_seconds % 10).ToString());
     }
 }

@@ -78,8 +78,8 @@ public sealed class ResourceLoaderTests
 
         NodeData scene = ResourceLoader.LoadModel(Path.Combine(folder, "triangle.gltf"));
 
-        NodeData root = Assert.Single(scene.Childern);
-        NodeData triangle = Assert.Single(root.Childern);
+        NodeData root = Assert.Single(scene.Children);
+        NodeData triangle = Assert.Single(root.Children);
         Assert.Equal(("Scene", "Root", "Triangle"), (scene.Name, root.Name, triangle.Name));
         Assert.Same(root, triangle.Parent);
         Assert.Equal(new System.Numerics.Vector3(1, 2, 3), root.Transform.Position);
@@ -125,7 +125,7 @@ public sealed class ResourceLoaderTests
             }
             """));
 
-        NodeData triangle = Assert.Single(ResourceLoader.LoadModel(Path.Combine(folder, "interleaved.gltf")).Childern);
+        NodeData triangle = Assert.Single(ResourceLoader.LoadModel(Path.Combine(folder, "interleaved.gltf")).Children);
 
         Assert.Equal(2, triangle.Meshes.Count);
         Assert.Equal(new System.Numerics.Vector3(1, 0, 0), triangle.Meshes[0].Vertices![1].Position);

@@ -94,9 +94,9 @@ internal sealed class CSMapa3DLight : IMapa3DLight
         for (int i = 0; i < polygonLayers.Count; i++)
         {
             polygonLayers[i].SetShader(polygonShader);
-            polygonLayers[i].SetBatach(polygonBatch);
+            polygonLayers[i].SetBatch(polygonBatch);
             circleLayers[i].SetShader(circleShader);
-            circleLayers[i].SetBatach(circleBatch);
+            circleLayers[i].SetBatch(circleBatch);
         }
 
         font = new Font(ResourceLoader.LoadFont("Assets/DejaVuSans.ttf", FontSize));
@@ -329,9 +329,9 @@ internal sealed class CSMapa3DLight : IMapa3DLight
             element.Padding = new Vector4(12.0f, 8.0f, 12.0f, 8.0f);
             element.Margin = new Vector4(0.0f, top, 10.0f, 0.0f);
             element.TextColor = Vector4.One;
-            element.BackGoundColor = ButtonColor;
-            element.BackGoundHoverColor = ButtonHoverColor;
-            element.BackGoundPressedColor = ButtonPressedColor;
+            element.BackgroundColor = ButtonColor;
+            element.BackgroundHoverColor = ButtonHoverColor;
+            element.BackgroundPressedColor = ButtonPressedColor;
             element.OnClick = buttonCallbacks[(int)button];
             root.Add(gui.AddUIElement(element), FloatLayout.AnchorX.Right, FloatLayout.AnchorY.Top);
             top += element.Bounds.Y + 10.0f;
@@ -346,7 +346,7 @@ internal sealed class CSMapa3DLight : IMapa3DLight
         // The layouts draw every element's text, so the panel gets an empty one.
         panel.Text = Array.Empty<char>();
         panel.Margin = new Vector4(10.0f, 10.0f, 0.0f, 0.0f);
-        panel.BackGoundColor = PanelColor;
+        panel.BackgroundColor = PanelColor;
         StackLayout stack = new StackLayout(gui.ElementList, font);
         panel.Layouter = stack;
         root.Add(gui.AddUIElement(panel), FloatLayout.AnchorX.Left, FloatLayout.AnchorY.Top);

@@ -88,7 +88,7 @@ namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia
             this.shader = shader;
         }
 
-        public void SetBatach(Batch batch)
+        public void SetBatch(Batch batch)
         {
             this.batch = batch;
         }
@@ -153,7 +153,7 @@ namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia
             hashGrid.Add(vertices, indicesUshort);
         }
 
-        public void Add(Point2D postion, float radius, float sensor)
+        public void Add(Point2D position, float radius, float sensor)
         {
             Debug.Assert((LayerType)layerType == LayerType.Circle, "Adicinonando poligonos em layer de circulo");
 
@@ -161,8 +161,8 @@ namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia
             {
                 // Each quad corner at (+-0.5) times the diameter: radius 10 at (100, 50) gives
                 // corners from (90, 40) to (110, 60).
-                quadVerticesBuffer[i]     = quadVertices[i] * 2.0f * radius + (float)postion.X;
-                quadVerticesBuffer[i + 1] = quadVertices[i + 1] * 2.0f * radius + (float)postion.Y;
+                quadVerticesBuffer[i]     = quadVertices[i] * 2.0f * radius + (float)position.X;
+                quadVerticesBuffer[i + 1] = quadVertices[i + 1] * 2.0f * radius + (float)position.Y;
                 quadVerticesBuffer[i + 4] = sensor;
             }
 

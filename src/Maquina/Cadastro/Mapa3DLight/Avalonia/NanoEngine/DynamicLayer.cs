@@ -99,7 +99,7 @@ internal sealed class DynamicLayer
         this.shader = shader;
     }
 
-    public void SetBatach(Batch batch)
+    public void SetBatch(Batch batch)
     {
         this.batch = batch;
     }
@@ -133,7 +133,7 @@ internal sealed class DynamicLayer
         var indices2 = indices.Select(i => i).ToArray();
         return geometryList.Add(vertices, indices2);
     }
-    public uint Add(Point2D postion, float radius, float sensor)
+    public uint Add(Point2D position, float radius, float sensor)
     {
         Debug.Assert(layerType == LayerType.Circle, "Adicinonando poligonos em layer de outro tipo");
 
@@ -141,8 +141,8 @@ internal sealed class DynamicLayer
         {
             // Offsets are scaled by the diameter, so the quad's half-width is radius; radius 4 at
             // (10, 0) gives x from 6 to 14.
-            quadVerticesBuffer[i + 0] = quadVertices[i + 0] * 2.0f * radius + (float)postion.X;
-            quadVerticesBuffer[i + 1] = quadVertices[i + 1] * 2.0f * radius + (float)postion.Y;
+            quadVerticesBuffer[i + 0] = quadVertices[i + 0] * 2.0f * radius + (float)position.X;
+            quadVerticesBuffer[i + 1] = quadVertices[i + 1] * 2.0f * radius + (float)position.Y;
             quadVerticesBuffer[i + 4] = sensor;
         }
 
@@ -178,14 +178,14 @@ internal sealed class DynamicLayer
         var indices2 = indices.Select(i => i).ToArray();
         geometryList.Replace(id, vertices, indices2);
     }
-    public void Replace(uint id, Point2D postion, float radius, float sensor)
+    public void Replace(uint id, Point2D position, float radius, float sensor)
     {
         Debug.Assert(layerType == LayerType.Circle, "Adicinonando poligonos em layer de outro tipo");
 
         for (int i = 0; i < quadVertices.Length; i += 5)
         {
-            quadVerticesBuffer[i + 0] = quadVertices[i + 0] * 2.0f * radius + (float)postion.X;
-            quadVerticesBuffer[i + 1] = quadVertices[i + 1] * 2.0f * radius + (float)postion.Y;
+            quadVerticesBuffer[i + 0] = quadVertices[i + 0] * 2.0f * radius + (float)position.X;
+            quadVerticesBuffer[i + 1] = quadVertices[i + 1] * 2.0f * radius + (float)position.Y;
             quadVerticesBuffer[i + 4] = sensor;
         }
 

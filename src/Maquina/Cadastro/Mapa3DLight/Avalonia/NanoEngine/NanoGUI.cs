@@ -38,11 +38,11 @@ internal sealed class StackLayout : Layouter
             var drawPosition = parentPosition + node.LayoutBox.Position;
             // Any state other than None or Hover falls through to the pressed color.
             if (node.ElementState == UIElementState.None)
-                Renderer2D.DrawRect(drawPosition, node.LayoutBox.Size, node.BackGoundColor);
+                Renderer2D.DrawRect(drawPosition, node.LayoutBox.Size, node.BackgroundColor);
             else if (node.ElementState == UIElementState.Hover)
-                Renderer2D.DrawRect(drawPosition, node.LayoutBox.Size, node.BackGoundHoverColor);
+                Renderer2D.DrawRect(drawPosition, node.LayoutBox.Size, node.BackgroundHoverColor);
             else
-                Renderer2D.DrawRect(drawPosition, node.LayoutBox.Size, node.BackGoundPressedColor);
+                Renderer2D.DrawRect(drawPosition, node.LayoutBox.Size, node.BackgroundPressedColor);
 
             // Text is drawn after the rect so it sits on top, starting at the box position offset
             // by PaddingStart.
@@ -249,11 +249,11 @@ internal sealed class FloatLayout : Layouter
             var node = nodes[(int)currentNode];
             var drawPosition = parentPosition + node.LayoutBox.Position;
             if (node.ElementState == UIElementState.None)
-                Renderer2D.DrawRect(drawPosition, node.LayoutBox.Size, node.BackGoundColor);
+                Renderer2D.DrawRect(drawPosition, node.LayoutBox.Size, node.BackgroundColor);
             else if (node.ElementState == UIElementState.Hover)
-                Renderer2D.DrawRect(drawPosition, node.LayoutBox.Size, node.BackGoundHoverColor);
+                Renderer2D.DrawRect(drawPosition, node.LayoutBox.Size, node.BackgroundHoverColor);
             else
-                Renderer2D.DrawRect(drawPosition, node.LayoutBox.Size, node.BackGoundPressedColor);
+                Renderer2D.DrawRect(drawPosition, node.LayoutBox.Size, node.BackgroundPressedColor);
 
             Renderer2D.DrawText(drawPosition + node.PaddingStart,
                                     node.Text,

@@ -152,16 +152,16 @@ public struct EmitterData
 /// </summary>
 public static class ParticleSystem
 {
-    private static bool initalized = false;
+    private static bool initialized = false;
     private static Shader particleShader;
     private static Shader particleRenderShader;
     private static List<EmitterData> emitters;
 
     public static void Init()
     {
-        if (!initalized)
+        if (!initialized)
         {
-            initalized = true;
+            initialized = true;
             emitters ??= new List<EmitterData>();
             // Lets the shader set the point size per particle.
             GPUContext.GL.Enable(EnableCap.ProgramPointSize);
@@ -174,9 +174,9 @@ public static class ParticleSystem
     /// </summary>
     public static void Deinit()
     {
-        if (initalized)
+        if (initialized)
         {
-            initalized = false;
+            initialized = false;
             UnloadShaders();
         }
     }

@@ -11,28 +11,28 @@ internal sealed class Renderer2D
 {
     private struct RectVertex
     {
-        public Vector3 Postion;
+        public Vector3 Position;
         public Vector4 Color;
         public Vector2 UV;
         public int TextureID;
 
         public RectVertex(Vector3 position, Vector4 color, Vector2 uv, int textureID)
         {
-            Postion = position;
+            Position = position;
             Color = color;
             UV = uv;
             TextureID = textureID;
         }
     }
 
-    static bool initalized = false;
+    static bool initialized = false;
     static uint maxRects = 20000;
     /// <summary>
     /// Each quad uses 4 vertices and 6 indices, so 20000 quads need 80000 vertices and 120000
     /// indices.
     /// </summary>
     static uint maxRectVertices = maxRects * 4;
-    static uint maxRectIncides = maxRects * 6;
+    static uint maxRectIndices = maxRects * 6;
 
     static Shader? rectBatchShader = null;
     static Batch? rectBatch = null;
@@ -47,7 +47,7 @@ internal sealed class Renderer2D
     /// Unit square with its origin at the top-left corner. Scaling by size and translating by
     /// position makes position the rectangle's corner, not its centre.
     /// </summary>
-    static Vector3[] topLeftverticesPosition = new Vector3[] { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(1, 1, 0), new Vector3(0, 1, 0) };
+    static Vector3[] topLeftVerticesPosition = new Vector3[] { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(1, 1, 0), new Vector3(0, 1, 0) };
     /// <summary>
     /// Scratch index array; each call rebuilds it from baseIndices plus the batch's current index
     /// offset.
@@ -57,7 +57,7 @@ internal sealed class Renderer2D
     /// <summary>
     /// V is flipped relative to the corner order, so vertex 0, at the quad origin, samples v = 1.
     /// </summary>
-    static Vector2[] deufaultTextureCoordinates = new Vector2[] { new Vector2(0, 1), new Vector2(1, 1), new Vector2(1, 0), new Vector2(0, 0) };
+    static Vector2[] defaultTextureCoordinates = new Vector2[] { new Vector2(0, 1), new Vector2(1, 1), new Vector2(1, 0), new Vector2(0, 0) };
 
     /// <summary>
     /// Guarded by the initialized flag, so repeated calls create no second shader, batch or
@@ -65,9 +65,9 @@ internal sealed class Renderer2D
     /// </summary>
     public static unsafe void Init()
     {
-        if (!initalized)
+        if (!initialized)
         {
-            initalized = true;
+            initialized = true;
 
             rectBatchShader = new Shader(ResourceLoader.LoadText("Assets/ui.vs"),
                                          ResourceLoader.LoadText("Assets/ui.fs"));
@@ -77,7 +77,7 @@ internal sealed class Renderer2D
                 new LayoutElement(Shader.DataType.Vector2f, "v_texCoord"),
                 new LayoutElement(Shader.DataType.Int, "v_textureID")
             ]);
-            rectBatch = new Batch(maxRectVertices, maxRectIncides, bufferLayout, Primitive.Triangle);
+            rectBatch = new Batch(maxRectVertices, maxRectIndices, bufferLayout, Primitive.Triangle);
             rectBatch.SetShader(rectBatchShader);
             // A 1x1 white texture lets untextured rectangles share the textured shader path. Color
             // times white leaves the plain color.
@@ -90,9 +90,9 @@ internal sealed class Renderer2D
 
     public static void Shutdown()
     {
-        if (initalized)
+        if (initialized)
         {
-            initalized = false;
+            initialized = false;
 
             rectBatchShader?.Dispose();
             rectBatchShader = null;
@@ -129,7 +129,7 @@ internal sealed class Renderer2D
 
     public static void DrawRect(Vector2 position, Vector2 size, Vector4 color)
     {
-        DrawRect(position, size, color, whiteTexture, deufaultTextureCoordinates);
+        DrawRect(position, size, color, whiteTexture, defaultTextureCoordinates);
     }
 
     /// <summary>
@@ -142,7 +142,7 @@ internal sealed class Renderer2D
 
     /// <summary>
     /// textureCoordinates must hold at least 4 entries, in the same corner order as
-    /// topLeftverticesPosition.
+    /// topLeftVerticesPosition.
     /// </summary>
     public static unsafe void DrawRect(Vector2 position, Vector2 size, Vector4 color, Texture texture, Vector2[] textureCoordinates)
     {
@@ -154,22 +154,22 @@ internal sealed class Renderer2D
         var textureId = rectBatch!.AddTexture(texture);
         var transform = new Transform(new Vector3(position.X, position.Y, 0), Quaternion.Identity, new Vector3(size.X, size.Y, 1.0f));
 
-        rectVertices[0].Postion = transform.ApplyPoint(topLeftverticesPosition[0]);
+        rectVertices[0].Position = transform.ApplyPoint(topLeftVerticesPosition[0]);
         rectVertices[0].Color = color;
         rectVertices[0].UV = textureCoordinates[0];
         rectVertices[0].TextureID = textureId;
 
-        rectVertices[1].Postion = transform.ApplyPoint(topLeftverticesPosition[1]);
+        rectVertices[1].Position = transform.ApplyPoint(topLeftVerticesPosition[1]);
         rectVertices[1].Color = color;
         rectVertices[1].UV = textureCoordinates[1];
         rectVertices[1].TextureID = textureId;
 
-        rectVertices[2].Postion = transform.ApplyPoint(topLeftverticesPosition[2]);
+        rectVertices[2].Position = transform.ApplyPoint(topLeftVerticesPosition[2]);
         rectVertices[2].Color = color;
         rectVertices[2].UV = textureCoordinates[2];
         rectVertices[2].TextureID = textureId;
 
-        rectVertices[3].Postion = transform.ApplyPoint(topLeftverticesPosition[3]);
+        rectVertices[3].Position = transform.ApplyPoint(topLeftVerticesPosition[3]);
         rectVertices[3].Color = color;
         rectVertices[3].UV = textureCoordinates[3];
         rectVertices[3].TextureID = textureId;
@@ -191,8 +191,8 @@ internal sealed class Renderer2D
     /// </summary>
     public static void DrawText(Vector2 position, char[] text, int count, Vector4 color, Font font)
     {
-        float xOfsset = position.X;
-        float lineheightIncrement = font.LineHeight;
+        float xOffset = position.X;
+        float lineHeightIncrement = font.LineHeight;
         // The first baseline is one line height below position.Y, so position marks the top of the
         // text block.
         float yOffset = position.Y + font.LineHeight;
@@ -200,21 +200,21 @@ internal sealed class Renderer2D
         {
             if (text[i] == '\n')
             {
-                xOfsset = position.X;
-                yOffset += lineheightIncrement;
+                xOffset = position.X;
+                yOffset += lineHeightIncrement;
                 continue;
             }
 
             // Bearings place the glyph quad relative to the pen position; Advance then moves the
             // pen for the next glyph.
             var char_info = font.GetChar(text[i]);
-            DrawRect(position: new(xOfsset + char_info.BearingX, yOffset + char_info.BearingY),
+            DrawRect(position: new(xOffset + char_info.BearingX, yOffset + char_info.BearingY),
                      size: new(char_info.Width, char_info.Height),
                      texture: char_info.Subtexture,
                      tintColor: color);
 
-            /* Increment x_ofsset so we can draw the next character */
-            xOfsset += char_info.Advance;
+            /* Increment xOffset so we can draw the next character */
+            xOffset += char_info.Advance;
         }
     }
 }

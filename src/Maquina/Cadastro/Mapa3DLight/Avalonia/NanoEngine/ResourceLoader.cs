@@ -34,12 +34,12 @@ public class NodeData
     public List<MeshData> Meshes;
     public List<MaterialData> Materials;
     public NodeData? Parent;
-    public List<NodeData> Childern;
+    public List<NodeData> Children;
 
     public NodeData(string name)
     {
         Name = name;
-		Childern = new();
+		Children = new();
         Materials = new();
         Meshes = new();
         Parent = null;
@@ -95,18 +95,18 @@ public static class ResourceLoader
 
 	public static string LoadText(string filePath)
 	{
-		var fullfilePath = Path.Combine(tempPath, filePath);
-		return File.ReadAllText(fullfilePath);
+		var fullFilePath = Path.Combine(tempPath, filePath);
+		return File.ReadAllText(fullFilePath);
 	}
 
 	public static unsafe FontData LoadFont(string filePath, float fontSize)
 	{
 		FontData fontData = new();
 
-		var fullfilePath = Path.Combine(tempPath, filePath);
+		var fullFilePath = Path.Combine(tempPath, filePath);
 		// stb_truetype keeps a raw pointer to the bytes, so they go on the pinned heap, where the
 		// garbage collector never moves them.
-		var fileBytes = File.ReadAllBytes(fullfilePath);
+		var fileBytes = File.ReadAllBytes(fullFilePath);
 		var fontBytes = GC.AllocateUninitializedArray<byte>(fileBytes.Length, pinned: true);
 		fileBytes.CopyTo(fontBytes, 0);
 		var fontInfo = new StbTrueType.stbtt_fontinfo();
@@ -144,8 +144,8 @@ public static class ResourceLoader
 	public static ImageData LoadImage(string filePath)
 	{
 		ImageData imageData = new();
-		var fullfilePath = Path.Combine(tempPath, filePath);
-		using var fileStream = File.OpenRead(fullfilePath);
+		var fullFilePath = Path.Combine(tempPath, filePath);
+		using var fileStream = File.OpenRead(fullFilePath);
 		// Every image is decoded to 4 channels, whatever its format on disk, which is why the
 		// format is always RGBA.
 		var image = ImageResult.FromStream(fileStream, ColorComponents.RedGreenBlueAlpha);
@@ -159,10 +159,10 @@ public static class ResourceLoader
 
 	public static NodeData LoadModel(string filePath)
 	{
-		var fullfilePath = Path.Combine(tempPath, filePath);
-		var gltf = Interface.LoadModel(fullfilePath);
+		var fullFilePath = Path.Combine(tempPath, filePath);
+		var gltf = Interface.LoadModel(fullFilePath);
 		var buffers = new List<byte[]>();
-		var parentDirectory = Path.GetDirectoryName(fullfilePath)!;
+		var parentDirectory = Path.GetDirectoryName(fullFilePath)!;
 
 		// Buffer URIs are resolved next to the .gltf file. A null Buffers array makes the
 		// comparison false, so the loop does not run.
@@ -172,7 +172,7 @@ public static class ResourceLoader
 			buffers.Add(File.ReadAllBytes(Path.Combine(parentDirectory, buffer.Uri)));
 		}
 
-		var nodeData = ParseScane(gltf, buffers);
+		var nodeData = ParseScene(gltf, buffers);
 		return nodeData;
 	}
 
@@ -180,14 +180,14 @@ public static class ResourceLoader
 	/// Only the first scene is read; its root nodes become children of a synthetic root named after
 	/// the scene.
 	/// </summary>
-	private static NodeData ParseScane(Schema.Gltf gltf, List<byte[]> buffers)
+	private static NodeData ParseScene(Schema.Gltf gltf, List<byte[]> buffers)
 	{
 		NodeData sceneRoot = new(gltf.Scenes[0].Name);
 		for(var i = 0; i < gltf.Scenes[0].Nodes.Length; i++)
 		{
 			var node = ParseSceneTree(gltf, gltf.Nodes[gltf.Scenes[0].Nodes[i]], buffers);
 			node.Parent = sceneRoot;
-			sceneRoot.Childern.Add(node);
+			sceneRoot.Children.Add(node);
 		}
 		return sceneRoot;
 	}
@@ -201,7 +201,7 @@ public static class ResourceLoader
 			{
 				var child = ParseSceneTree(gltf, gltf.Nodes[node.Children[i]], buffers);
 				child.Parent = nodeData;
-				nodeData.Childern.Add(child);
+				nodeData.Children.Add(child);
 			}
 		}
 

@@ -50,9 +50,9 @@ public class UIElement
     /// </summary>
     public Vector2 Bounds => bounds + new Vector2(Padding.X + Padding.Z, Padding.Y + Padding.W);
     public Vector4 TextColor { get; set; }
-    public Vector4 BackGoundColor { get; set; } = new Vector4(0,0,0,0);
-    public Vector4 BackGoundHoverColor { get; set; } = new Vector4(0,0,0,0);
-    public Vector4 BackGoundPressedColor { get; set; } = new Vector4(0,0,0,0);
+    public Vector4 BackgroundColor { get; set; } = new Vector4(0,0,0,0);
+    public Vector4 BackgroundHoverColor { get; set; } = new Vector4(0,0,0,0);
+    public Vector4 BackgroundPressedColor { get; set; } = new Vector4(0,0,0,0);
     public LayoutBox LayoutBox { get { return layoutBox; } set { layoutBox = value; } }
     public UIElementState ElementState => state;
     public ElementUICallback OnClick { get; set; }

@@ -144,8 +144,8 @@ namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia
             ushort[] ushorts = indexed.indices;
             float[] vertices = vectors.SelectMany(p => new float[]
             {
-                (float)p.X,
-                (float)p.Y,
+                p.X,
+                p.Y,
                 sensor
             }).ToArray();
             // The meshed line is rebased on the cell of its first input point, as with polygons.
@@ -155,7 +155,7 @@ namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia
 
         public void Add(Point2D position, float radius, float sensor)
         {
-            Debug.Assert((LayerType)layerType == LayerType.Circle, "Adicinonando poligonos em layer de circulo");
+            Debug.Assert(layerType == LayerType.Circle, "Adicinonando poligonos em layer de circulo");
 
             for (int i = 0; i < quadVertices.Length; i += 5)
             {
@@ -271,8 +271,8 @@ namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia
             {
                 UnsafeArray<float> vertices = hashGrid.GetVertices(x, y);
                 UnsafeArray<ushort> indices = hashGrid.GetIndices(x, y);
-                batch.AddVertices((float*)vertices.GetPointer(), vertices.GetSize());
-                batch.AddIndices((ushort*)indices.GetPointer(), indices.GetSize());
+                batch.AddVertices(vertices.GetPointer(), vertices.GetSize());
+                batch.AddIndices(indices.GetPointer(), indices.GetSize());
             }
 
             batch.End();

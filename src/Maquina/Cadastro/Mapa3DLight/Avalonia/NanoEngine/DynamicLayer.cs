@@ -130,8 +130,7 @@ internal sealed class DynamicLayer
         (Vector2[] verticesV2, ushort[] indices) = Indexer.ToIndexed(trianglesV2);
 
         var vertices = verticesV2.SelectMany(p => new float[] {  p.X,  p.Y, sensor }).ToArray();
-        var indices2 = indices.Select(i => i).ToArray();
-        return geometryList.Add(vertices, indices2);
+        return geometryList.Add(vertices, indices);
     }
     public uint Add(Point2D position, float radius, float sensor)
     {
@@ -175,8 +174,7 @@ internal sealed class DynamicLayer
         (Vector2[] verticesV2, ushort[] indices) = Indexer.ToIndexed(trianglesV2);
         var vertices = verticesV2.SelectMany(p => new float[] { p.X, p.Y, sensor }).ToArray();
 
-        var indices2 = indices.Select(i => i).ToArray();
-        geometryList.Replace(id, vertices, indices2);
+        geometryList.Replace(id, vertices, indices);
     }
     public void Replace(uint id, Point2D position, float radius, float sensor)
     {
@@ -219,10 +217,10 @@ internal sealed class DynamicLayer
         {
             for (int i = 0; i < ranges.Length; i++)
             {
-                var color = new Vector4((float)ranges[i].Color.Red / 255.0f,
-                    (float)ranges[i].Color.Green / 255.0f,
-                    (float)ranges[i].Color.Blue / 255.0f,
-                    (float)ranges[i].Color.Alpha / 255.0f);
+                var color = new Vector4(ranges[i].Color.Red / 255.0f,
+                    ranges[i].Color.Green / 255.0f,
+                    ranges[i].Color.Blue / 255.0f,
+                    ranges[i].Color.Alpha / 255.0f);
                 // Each legend range i becomes a color, min and max uniform, with the 0–255
                 // channels scaled to 0–1; "count" tells the shader how many entries are valid.
                 shader.SetVector4f(ShaderString.GetColor(i), color);
@@ -245,8 +243,8 @@ internal sealed class DynamicLayer
         {
             unsafe
             {
-                batch.AddVertices((void*)vertexBuffer.GetPointer(), vertexBuffer.GetSize());
-                batch.AddIndices((void*)indexBuffer.GetPointer(), indexBuffer.GetSize());
+                batch.AddVertices(vertexBuffer.GetPointer(), vertexBuffer.GetSize());
+                batch.AddIndices(indexBuffer.GetPointer(), indexBuffer.GetSize());
             }
         }
 

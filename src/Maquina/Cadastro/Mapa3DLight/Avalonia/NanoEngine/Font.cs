@@ -115,8 +115,7 @@ public partial class Font : IDisposable
             Vector2 max = new Vector2((float)(data.X + data.Width) / atlas.Width,
                                       (float)(data.Y + data.Height) / atlas.Height);
 
-            var subtTexture = new SubTexture(atlas, min, max);
-            charInfo.Subtexture = subtTexture;
+            charInfo.Subtexture = new SubTexture(atlas, min, max);
             charsInfo[i] = charInfo;
         }
 

@@ -60,7 +60,7 @@ internal sealed class HashGrid
 		int hash = HashCoordinate(xHash, yHash);
 		if (cells.TryGetValue(hash, out t))
 		{
-			return (ushort)(vertices[t].GetSize() / (uint)vertexSize);
+			return (ushort)(vertices[t].GetSize() / vertexSize);
 		
 		} else return 0;
 	}

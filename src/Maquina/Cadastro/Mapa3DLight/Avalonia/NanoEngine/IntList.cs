@@ -47,7 +47,7 @@ public class IntList
 				// Doubling the need keeps growth amortized; for example, with 3 fields and Num 42
 				// the need is 129, so the new capacity is 258 ints.
 				int newCap = need * 2;
-				il.Data = (int*)Marshal.ReAllocHGlobal((IntPtr)il.Data, (IntPtr)(newCap * 4));
+				il.Data = (int*)Marshal.ReAllocHGlobal((IntPtr)il.Data, newCap * 4);
 				il.Cap = newCap;
 			}
 		}

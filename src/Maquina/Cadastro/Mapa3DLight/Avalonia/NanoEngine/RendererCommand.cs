@@ -38,7 +38,7 @@ internal sealed class RendererCommand
         }
         else
         {
-            GPUContext.GL.DrawArrays((PrimitiveType)vertexArray.GetPrimitive(), 0, (uint)count);
+            GPUContext.GL.DrawArrays((PrimitiveType)vertexArray.GetPrimitive(), 0, count);
         }
     }
 

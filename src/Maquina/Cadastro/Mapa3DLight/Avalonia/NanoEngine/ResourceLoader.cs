@@ -113,7 +113,7 @@ public static class ResourceLoader
 
 		fixed (byte* data = fontBytes)
 		{
-			var initalized = StbTrueType.stbtt_InitFont(fontInfo, data, 0);
+			StbTrueType.stbtt_InitFont(fontInfo, data, 0);
 		}
 
 		int ascent;
@@ -172,8 +172,7 @@ public static class ResourceLoader
 			buffers.Add(File.ReadAllBytes(Path.Combine(parentDirectory, buffer.Uri)));
 		}
 
-		var nodeData = ParseScene(gltf, buffers);
-		return nodeData;
+		return ParseScene(gltf, buffers);
 	}
 
 	/// <summary>

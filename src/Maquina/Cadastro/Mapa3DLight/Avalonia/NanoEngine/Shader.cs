@@ -63,13 +63,12 @@ public partial class Shader : IDisposable
 		GPUContext.GL.AttachShader (spo, vertexShader);
 		GPUContext.GL.AttachShader(spo, fragmentShader);
 
-		if(feedbackVaryings!  is not null && feedbackVaryings.Count > 0)
+		if(feedbackVaryings is not null && feedbackVaryings.Count > 0)
             GPUContext.GL.TransformFeedbackVaryings(spo, (uint) feedbackVaryings.Count, feedbackVaryings.ToArray(), TransformFeedbackBufferMode.InterleavedAttribs);
 
 		GPUContext.GL.LinkProgram(spo);
 
-        int success = default;
-        GPUContext.GL.GetProgram(spo, GLEnum.LinkStatus, out success);
+        GPUContext.GL.GetProgram(spo, GLEnum.LinkStatus, out int success);
 		if(success == 0)
 		{
 			string log = GPUContext.GL.GetProgramInfoLog(spo);

@@ -53,8 +53,7 @@ public struct Transform
     /// </summary>
     public Vector3 ApplyVector(Vector3 vector)
     {
-        var p = Vector3.Transform(this.Scale * vector, this.Rotation);
-        return p;
+        return Vector3.Transform(this.Scale * vector, this.Rotation);
     }
     
     public Vector3 ApplyPoint(Vector3 point)
@@ -66,9 +65,7 @@ public struct Transform
     
     public Transform RelativeTo(Transform parent)
     {
-        Transform inverse = parent.Inverse();
-        Transform result = Apply(inverse);
-        return result;
+        return Apply(parent.Inverse());
     }
     
     /// <summary>
@@ -105,13 +102,11 @@ public struct Transform
             quaternion = -quaternion;            
         }
         
-        Transform outTransform = new Transform(
+        return new Transform(
             Vector3.Lerp(this.Position, transform.Position, t),
             Quaternion.Normalize(Quaternion.Lerp(this.Rotation, quaternion, t)),
             Vector3.Lerp(this.Scale, transform.Scale, t)
         );
-
-        return outTransform;
     }
     
     /// <summary>

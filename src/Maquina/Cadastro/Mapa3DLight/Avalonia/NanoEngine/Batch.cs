@@ -64,7 +64,7 @@ namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia.NanoEngine
             // The CPU vertex array is in floats, so the stride in bytes is divided by 4; a 12-byte
             // stride gives 3 floats per vertex.
             vertices = GC.AllocateArray<float>((int)(vertexCount * (vertexStride / 4)), pinned: true);
-            texturesSlots = new Texture[16];
+            texturesSlots = new Texture[maxTextureSlots];
         }
 
         public Batch(uint vertexCount, BufferLayout bufferLayout, Primitive primitive)
@@ -79,7 +79,7 @@ namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia.NanoEngine
             vertexArray.AddVertexBuffer(vertexBuffer);
 
             vertices = GC.AllocateArray<float>((int)(vertexCount * (vertexStride / 4)), pinned: true);
-            texturesSlots = new Texture[16];
+            texturesSlots = new Texture[maxTextureSlots];
         }
 
         public void Dispose()

@@ -93,10 +93,10 @@ public class IntList
 		{
 			// The data starts on the unmanaged heap: the inline buffer moves with this object
 			// whenever the garbage collector compacts, and a pointer into it would go stale.
-			il.Data = (int*)Marshal.AllocHGlobal((1 << (7)) * 4);
+			il.Data = (int*)Marshal.AllocHGlobal((int)Capacity.ILFixed * 4);
 		}
 		il.Num = 0;
-		il.Cap = (1 << (7));
+		il.Cap = (int)Capacity.ILFixed;
 		il.NumFields = numFields;
 		il.FreeElement = -1;
 	}

@@ -11,8 +11,8 @@ using Xunit;
 namespace Mapa3DLight.Tests;
 
 /// <summary>
-/// One test per job, through the control in a real window; a 400 x 400 window shows one map unit
-/// a pixel around the view centre.
+/// One test for each use a host makes of the control, in a real window; a 400 x 400 window
+/// shows one map unit a pixel around the view centre.
 /// </summary>
 [Collection("Window")]
 public sealed class MapTests

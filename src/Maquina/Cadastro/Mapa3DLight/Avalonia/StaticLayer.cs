@@ -140,16 +140,14 @@ namespace Solribex.Maquina.Cadastro.Mapa3DLight.Avalonia
             Vector2[] points = polyline.Points.Select(p => new Vector2((float)p.X, (float)p.Y)).ToArray();
             var line = PolylineMesher.Create(points, thickness, PolylineMesher.JointStyle.ROUND, PolylineMesher.EndCapStyle.ROUND);
             var indexed = Indexer.ToIndexed(line);
-            Vector2[] vectors = indexed.vertices;
-            ushort[] ushorts = indexed.indices;
-            float[] vertices = vectors.SelectMany(p => new float[]
+            float[] vertices = indexed.vertices.SelectMany(p => new float[]
             {
                 p.X,
                 p.Y,
                 sensor
             }).ToArray();
             // The meshed line is rebased on the cell of its first input point, as with polygons.
-            ushort[] indicesUshort = ushorts.Select(i => (ushort)(i + hashGrid.GetIndexOffset((float)zero.X, (float)zero.Y))).ToArray();
+            ushort[] indicesUshort = indexed.indices.Select(i => (ushort)(i + hashGrid.GetIndexOffset((float)zero.X, (float)zero.Y))).ToArray();
             hashGrid.Add(vertices, indicesUshort);
         }
 

@@ -16,7 +16,7 @@ public partial class Font : IDisposable
     private float lineHeight;
     public float LineHeight { get => lineHeight; }
 
-    #region Construtorez
+    #region Construtores
 
     public Font(FontData fontData)
     {
